@@ -206,7 +206,7 @@ namespace Mayhem.Core
         /// Despawns the owner's oldest objects of type T until at most keep remain. Example: with
         /// five owned and keep set to 3, the first two found in All are despawned.
         /// </summary>
-        public static void Cap<T>(int ownerId, int keep) where T : Entity
+        public static void Cap<T>(int ownerId, int keep = 0) where T : Entity
         {
             int n = Count<T>(ownerId);
             for (int i = 0; i < All.Count && n > keep; i++)

@@ -51,8 +51,8 @@ namespace Mayhem.Core
             return p == null ? Color.white : PlayerColor(p.Color);
         }
 
-        public static Color WithAlpha(Color c, float a) { c.a = a; return c; }
-        public static Color Lighten(Color c, float t) => Color.Lerp(c, Color.white, t);
+        public static Color WithAlpha(this Color c, float a) { c.a = a; return c; }
+        public static Color Lighten(this Color c, float t) => Color.Lerp(c, Color.white, t);
 
         /// <summary>Plays a sound by name unless muted or the name is empty.</summary>
         public static void Sound(string name)
@@ -70,22 +70,22 @@ namespace Mayhem.Core
         /// width in world units; SetParent with false places the child at the parent's origin.
         /// </summary>
         public static SpriteRenderer Add(GameObject parent, Sprite sprite, Color color,
-                                         float size, string sortingLayer = LayerEffect, int order = 0,
-                                         string name = "fx")
+                                         float size, string layer = LayerEffect, int order = 0,
+                                         string tag = "fx")
         {
-            var go = new GameObject(name) { layer = Constants.effectLayer };
+            var go = new GameObject(tag) { layer = Constants.effectLayer };
             go.transform.SetParent(parent.transform, false);
             go.transform.localScale = new Vector3(size, size, 1f);
             var sr = go.AddComponent<SpriteRenderer>();
             sr.sprite = sprite;
             sr.color = color;
-            sr.sortingLayerName = sortingLayer;
+            sr.sortingLayerName = layer;
             sr.sortingOrder = order;
             return sr;
         }
 
-        public static LineRenderer Line(GameObject parent, Color color, float width, int points,
-                                        string sortingLayer = LayerEffect, int order = 0)
+        public static LineRenderer Line(GameObject parent, Color color, float width, int points = 2,
+                                        string layer = LayerEffect, int order = 0)
         {
             var go = new GameObject("line") { layer = Constants.effectLayer };
             go.transform.SetParent(parent.transform, false);
@@ -100,7 +100,7 @@ namespace Mayhem.Core
             lr.material = LineMaterial;
             lr.startColor = color;
             lr.endColor = color;
-            lr.sortingLayerName = sortingLayer;
+            lr.sortingLayerName = layer;
             lr.sortingOrder = order;
             return lr;
         }
