@@ -95,7 +95,7 @@ public struct Vec2
     public override int GetHashCode() => x.GetHashCode() * 31 + y.GetHashCode();
     public override string ToString() => $"({x}, {y})";
 
-    public static explicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
+    public static implicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
     public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0);
 
     public static Fix Dot(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;

@@ -44,7 +44,6 @@ public class Updater : MonoBehaviour
                 m.IsDestroyed = true;
                 m.OnDestroyUpdatable();
             }
-        foreach (var u in go.GetComponents<MonoUpdatable>()) u.IsDestroyed = true;
         Destroy(go);
     }
 
