@@ -118,8 +118,8 @@ public class DetPhysics
     internal void Remove(DPhysicsShape s)
     {
         shapes.Remove(s);
-        boxes.physicsParents.RemoveAll(p => p.monobehaviourCollider == s);
-        circles.physicsParents.RemoveAll(p => p.monobehaviourCollider == s);
+        boxes.physicsParents.RemoveAll(p => (object)p.monobehaviourCollider == s);
+        circles.physicsParents.RemoveAll(p => (object)p.monobehaviourCollider == s);
     }
 
     static PhysicsParent Parent(DPhysicsShape s) => new PhysicsParent
