@@ -79,7 +79,8 @@ namespace BepInEx.Bootstrap
 namespace BepInEx.Configuration
 {
     /// A config file of [sections] and "key = value" lines with "##" descriptions. Values in the file
-    /// are read when the file is opened; every Bind writes the whole file back.
+    /// are read when the file is opened; a Bind of a key the file lacks, or
+    /// holds unreadably, writes the whole file back.
     public sealed class ConfigFile
     {
         readonly string path;
@@ -108,13 +109,15 @@ namespace BepInEx.Configuration
             foreach (var e in entries)
                 if (e.Section == section && e.Key == key) return (ConfigEntry<T>)e;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            entries.Add(entry);
+            bool read = false;
             if (fileValues.TryGetValue((section, key), out var text))
             {
-                try { entry.value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                try { entry.value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); read = true; }
                 catch (FormatException) { }
             }
-            entries.Add(entry);
-            Save();
+            // The file is written again only when it lacks a readable value for this key.
+            if (!read) Save();
             return entry;
         }
 

@@ -128,14 +128,11 @@ public class DetPhysics
         instanceId = s.GetInstanceID(), layer = s.gameObject.layer
     };
 
-    public static bool IsActive(PhysicsParent pp) =>
-        pp.monobehaviourCollider is DPhysicsShape s && s && !s.IsDestroyed && s.gameObject.activeInHierarchy;
+    public static bool IsActive(PhysicsParent pp) => pp.monobehaviourCollider is DPhysicsShape s && Active(s);
+    static bool Active(DPhysicsShape s) => s && !s.IsDestroyed && s.gameObject.activeInHierarchy;
 
-    IEnumerable<DPhysicsShape> Live(LayerMask mask)
-    {
-        foreach (var s in shapes.ToArray())
-            if (IsActive(Parent(s)) && s.GetComponent<FixTransform>() != null && (mask.value & (1 << s.gameObject.layer)) != 0) yield return s;
-    }
+    List<DPhysicsShape> Live(LayerMask mask) =>
+        shapes.FindAll(s => Active(s) && s.GetComponent<FixTransform>() != null && (mask.value & (1 << s.gameObject.layer)) != 0);
 
     /// <summary>Every shape on the masked layers that touches the circle; returns the count written.</summary>
     public int CircleCastAll(Vec2 center, Fix radius, LayerMask mask, ref PhysicsParent[] results)
@@ -154,11 +151,12 @@ public class DetPhysics
     public RaycastInformation RaycastToClosest(Vec2 from, Vec2 dir, Fix distance, LayerMask mask)
     {
         Fix t = Fix.Zero, eps = Fix.One / (Fix)256L;
+        var live = Live(mask);
         for (int i = 0; i < 128 && t <= distance; i++)
         {
             var p = from + dir * t;
             Fix best = Fix.MaxValue; DPhysicsShape hit = null;
-            foreach (var s in Live(mask)) { var d = s.Distance(p); if (d < best) { best = d; hit = s; } }
+            foreach (var s in live) { var d = s.Distance(p); if (d < best) { best = d; hit = s; } }
             if (hit == null) break;
             if (best <= eps) return new RaycastInformation { pp = Parent(hit), nearPos = p, nearDist = t };
             t += best;

@@ -74,15 +74,6 @@ namespace UnityEngine
             return copy;
         }
 
-        internal void Reborn(GameObject owner)
-        {
-            var c = (Component)this;
-            Live.Add(this);
-            c.gameObject = owner;
-            if (c is MonoBehaviour mb) mb.awoken = mb.started = false;
-            owner.components.Add(c);
-        }
-
         /// <summary>Live, active objects in loaded scenes.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => (o as GameObject ?? (o as Component)?.gameObject)?.Running ?? false).ToArray();
@@ -159,6 +150,14 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public bool CompareTag(string tag) => gameObject.tag == tag;
+
+        internal void Reborn(GameObject owner)
+        {
+            Live.Add(this);
+            gameObject = owner;
+            if (this is MonoBehaviour mb) mb.awoken = mb.started = false;
+            owner.components.Add(this);
+        }
 
         internal override void DestroyNow()
         {
