@@ -96,8 +96,13 @@ public class SteamManager : MonoBehaviour
     public static SteamManager instance;
     public NamedSpriteList abilityIconsFull;
 
+    /// <summary>Fills an empty full list with "Random" and the game's own abilities.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        if (abilityIconsFull.sprites.Count == 0) abilityIconsFull.sprites.AddRange(GameContent.Abilities);
+    }
 }
 
 public class AbilityGridEntry : MonoBehaviour
@@ -114,14 +119,13 @@ public class AbilityGrid : MonoBehaviour
     public int columns = 8, rows;
     public float entrySize = 100f, nonSelectedScale = 1f;
 
+    /// <summary>Builds one entry per ability after "Random", in rows of columns from the top left.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { }
-
-    /// <summary>Builds one entry per ability after "Random" for the player that opened the grid.</summary>
-    public void Init(bool show, Player player, int playerId)
+    private void Awake()
     {
         int count = abilityIcons.sprites.Count - 1;
         grid = new AbilityGridEntry[count];
+        rows = (count + columns - 1) / columns;
         for (int i = 0; i < count; i++)
         {
             var go = new GameObject("entry " + abilityIcons.sprites[i + 1].name);
@@ -129,21 +133,29 @@ public class AbilityGrid : MonoBehaviour
             grid[i] = go.AddComponent<AbilityGridEntry>();
             grid[i].rectTrans = go.AddComponent<RectTransform>();
             grid[i].rectTrans.sizeDelta = new Vector2(entrySize, entrySize);
+            grid[i].rectTrans.anchoredPosition = new Vector2((i % columns - (columns - 1) / 2f) * entrySize, ((rows - 1) / 2f - i / columns) * entrySize);
+            grid[i].rectTrans.localScale = Vector3.one * nonSelectedScale;
         }
-        rows = (count + columns - 1) / columns;
     }
+
+    /// <summary>Shows or hides the grid for the player that opened it.</summary>
+    public void Init(bool show, Player player, int playerId) => gameObject.SetActive(show);
 }
 
+/// <summary>The menu's version text.</summary>
 public class printText : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Awake() { }
+    private void Awake() => GetComponent<TMPro.TextMeshProUGUI>().text = Constants.version;
 }
 
+/// <summary>The game's translations; its texts are the game's own ability names, which read the same in English.</summary>
 public static class LocalizationTable
 {
+    /// <summary>A text that the table lacks comes back marked as missing.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static string getText(string enText) => enText;
+    public static string getText(string enText) =>
+        GameContent.Abilities.Exists(s => s.name == enText) ? enText : "#missing " + enText;
 }
 
 public struct PlayerColor { public Material playerMaterial; }

@@ -13,11 +13,14 @@ namespace UnityEngine
     {
         internal static readonly List<Object> Live = new List<Object>();
         static int nextId;
-        readonly int id = ++nextId;
+        int id;
         internal bool destroyed;
         string ownName = "";
 
-        public Object() { Live.Add(this); }
+        public Object() { Enlist(); }
+
+        /// <summary>Gives a new or cloned object its own id and adds it to the live objects.</summary>
+        internal void Enlist() { id = ++nextId; Live.Add(this); }
 
         public virtual string name { get => ownName; set => ownName = value; }
         public HideFlags hideFlags { get; set; }
@@ -67,6 +70,7 @@ namespace UnityEngine
             foreach (var c in go.components.Where(c => !(c is Transform)))
             {
                 var cc = (Component)c.MemberwiseClone();
+                cc.Enlist();
                 cc.Reborn(copy);
                 map[c] = cc;
             }
@@ -153,7 +157,6 @@ namespace UnityEngine
 
         internal void Reborn(GameObject owner)
         {
-            Live.Add(this);
             gameObject = owner;
             if (this is MonoBehaviour mb) mb.awoken = mb.started = false;
             owner.components.Add(this);
@@ -178,7 +181,9 @@ namespace UnityEngine
 
         internal void Wake()
         {
-            if (awoken || destroyed || !gameObject.activeInHierarchy || gameObject.Root.sceneData == null) return;
+            // Assets (in no scene) never wake; objects of a scene being built wake once it is in place.
+            var scene = gameObject.Root.sceneData;
+            if (awoken || destroyed || !gameObject.activeInHierarchy || scene == null || SceneManager.Building(scene)) return;
             awoken = true;
             Messages.Call(this, "Awake");
         }

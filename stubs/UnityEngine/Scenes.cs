@@ -31,6 +31,7 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>The scene that new game objects join: the one being built, else the active one.</summary>
         internal static SceneData Current => building ?? active;
+        internal static bool Building(SceneData scene) => scene == building;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 

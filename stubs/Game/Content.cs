@@ -1,0 +1,106 @@
+// Stand-in for the game's content (its assets and build scenes), written for this project: blank
+// placeholder abilities and art, the asset objects that the plug-in looks up, a menu scene at
+// build index 0, winnerTriangle, and plain arenas from build index 6 on. GameContent is not part
+// of the game: it does what the game's build settings do when the game starts.
+using System.Collections.Generic;
+using BoplFixedMath;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public static class GameContent
+{
+    /// <summary>"Random", then the game's own abilities: what SteamManager puts in an empty full list.</summary>
+    public static readonly List<NamedSprite> Abilities = new List<NamedSprite>();
+    const int BuiltInCount = 12, ArenaCount = 6;
+    static NamedSpriteList abilityIcons;
+
+    /// <summary>Creates the assets, then adds the build scenes. Call once, before any scene loads,
+    /// so that the assets belong to no scene.</summary>
+    public static void Register()
+    {
+        var blank = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 1f);
+        abilityIcons = new NamedSpriteList { name = "AbilityIcons" };
+        Abilities.Add(new NamedSprite("Random", blank, null, false));
+        for (int i = 1; i <= BuiltInCount; i++)
+        {
+            var go = new GameObject("Built-in " + i);
+            go.AddComponent<FixTransform>();
+            go.AddComponent<InstantAbility>().SetCoolDown((Fix)(1 + i % 4));
+            Abilities.Add(new NamedSprite(go.name, blank, go, i % 2 == 0));
+        }
+        var colors = new GameObject("PlayerColors").AddComponent<PlayerColors>();
+        Color[] tints = { new Color(1, 0.3f, 0.3f), new Color(0.3f, 0.5f, 1), new Color(0.3f, 0.9f, 0.3f), new Color(1, 0.9f, 0.2f) };
+        for (int i = 0; i < tints.Length; i++)
+        {
+            colors.playerColors[i].playerMaterial = new Material(Shader.Find("Sprites/Default"));
+            colors.playerColors[i].playerMaterial.SetColor("_Color", tints[i]);
+        }
+        new GameObject("PlatformTransform").AddComponent<PlatformTransform>().platformPrefab = Platform(true);
+        var explosion = new GameObject("Explosion");
+        explosion.AddComponent<FixTransform>();
+        explosion.AddComponent<DPhysicsCircle>();
+        new GameObject("GrenadeExplode").AddComponent<GrenadeExplode>().explosion = explosion.AddComponent<Explosion>();
+        var arrow = new GameObject("Arrow");
+        arrow.AddComponent<FixTransform>();
+        arrow.AddComponent<DPhysicsCircle>();
+        arrow.AddComponent<Projectile>();
+        new GameObject("BowTransform").AddComponent<BowTransform>().Arrow = arrow.AddComponent<BoplBody>();
+
+        SceneManager.AddBuildScene("MainMenu", BuildMenu);
+        SceneManager.AddBuildScene("CharacterSelect", () => { });
+        SceneManager.AddBuildScene("winnerTriangle", () => new GameObject("WinnerTriangle").AddComponent<WinnerTriangleCanvas>());
+        foreach (var menu in new[] { "Options", "Credits", "Replay" }) SceneManager.AddBuildScene(menu, () => { });
+        for (int i = 0; i < ArenaCount; i++)
+        {
+            int level = i;
+            SceneManager.AddBuildScene("Level" + (i + 1), () => BuildArena(level));
+        }
+    }
+
+    static StickyRoundedRectangle Platform(bool animated)
+    {
+        var go = new GameObject("Platform");
+        go.AddComponent<FixTransform>();
+        go.AddComponent<DPhysicsRoundedRect>();
+        go.AddComponent<SpriteRenderer>();
+        go.AddComponent<ResizablePlatform>();
+        if (animated) go.AddComponent<AnimateVelocity>();
+        return go.AddComponent<StickyRoundedRectangle>();
+    }
+
+    static void BuildMenu()
+    {
+        new GameObject("SteamManager").AddComponent<SteamManager>().abilityIconsFull = abilityIcons;
+        new GameObject("AudioManager").AddComponent<AudioManager>();
+        var version = new GameObject("Version");
+        version.AddComponent<TMPro.TextMeshProUGUI>();
+        version.AddComponent<printText>();
+        var panel = new GameObject("AbilityGrid");
+        panel.SetActive(false);
+        var rect = panel.AddComponent<RectTransform>();
+        rect.sizeDelta = new Vector2(1000, 800);
+        var grid = panel.AddComponent<AbilityGrid>();
+        grid.abilityIcons = abilityIcons;
+        grid.recTrans = rect;
+    }
+
+    /// <summary>A ground platform and two smaller ones above it; the right one is pulled back
+    /// home by AnimateVelocity. The layout shifts with the level.</summary>
+    static void BuildArena(int level)
+    {
+        new GameObject("Updater").AddComponent<Updater>();
+        new GameObject("AudioManager").AddComponent<AudioManager>();
+        Fix shift = (Fix)level - (Fix)(ArenaCount / 2);
+        Place(false, new Vec2(Fix.Zero, (Fix)(-6)), (Fix)14, Fix.One);
+        Place(false, new Vec2((Fix)(-7) + shift, (Fix)2), (Fix)3, Fix.One / (Fix)2L);
+        Place(true, new Vec2((Fix)7 + shift, (Fix)3), (Fix)3, Fix.One / (Fix)2L);
+    }
+
+    static void Place(bool animated, Vec2 position, Fix halfWidth, Fix halfHeight)
+    {
+        var plat = Platform(animated);
+        plat.GetComponent<FixTransform>().position = position;
+        plat.GetComponent<ResizablePlatform>().ResizePlatform(halfHeight, halfWidth, Fix.One / (Fix)4L, true);
+        plat.GetComponent<AnimateVelocity>()?.Initialize(position, Fix.Zero);
+    }
+}
