@@ -11,8 +11,9 @@ namespace Mayhem.Tests
 {
     public class StartTests
     {
-        static string Tag(string output) =>
-            Regex.Match(output, @"Bopl Mayhem 1\.0\.0 loaded: (\d+) abilities enabled, lobby tag '\+Mayhem1\.0\.0-([0-9a-f]{6})'").Value;
+        /// <summary>The load line; group 1 is the count of enabled abilities, group 2 the fingerprint.</summary>
+        static Match Loaded(string output) =>
+            Regex.Match(output, @"Bopl Mayhem 1\.0\.0 loaded: (\d+) abilities enabled, lobby tag '\+Mayhem1\.0\.0-([0-9a-f]{6})'");
 
         /// <summary>Changes the first "from" after the section's header to "to".</summary>
         static void Edit(string cfg, string section, string from, string to)
@@ -28,8 +29,8 @@ namespace Mayhem.Tests
             string root = Example.NewRoot(), cfg = Path.Combine(root, "config", "com.boplmayhem.mayhem.cfg");
             string commands = Path.Combine(root, "mayhem_cmd.txt");
             File.WriteAllText(commands, "list\nquit\n");
-            string first = Tag(Example.Run(root, 20));
-            Assert.Contains("loaded: 24 abilities enabled", first);
+            var first = Loaded(Example.Run(root, 20));
+            Assert.Equal("24", first.Groups[1].Value);
             // Dev tools are off by default: the command file is not read.
             Assert.True(File.Exists(commands));
             string text = File.ReadAllText(cfg);
@@ -40,16 +41,18 @@ namespace Mayhem.Tests
             Edit(cfg, "Dev", "EnableDevTools = false", "EnableDevTools = true");
             Edit(cfg, "Ability: Trampoline", "Enabled = true", "Enabled = false");
             string output = Example.Run(root, 6000);
-            string second = Tag(output);
-            Assert.Contains("loaded: 23 abilities enabled", second);
-            Assert.NotEqual(first.Substring(first.Length - 7), second.Substring(second.Length - 7));
+            var second = Loaded(output);
+            Assert.Equal("23", second.Groups[1].Value);
+            Assert.NotEqual(first.Groups[2].Value, second.Groups[2].Value);
             Assert.Contains(":Turntable", output);
             Assert.DoesNotContain(":Trampoline", output);
             Assert.Contains("dev> quit", output);
 
             Edit(cfg, "Ability: Turntable", "Duration = 3", "Duration = 5");
             File.WriteAllText(commands, "quit\n");
-            Assert.NotEqual(second, Tag(Example.Run(root, 6000)));
+            var third = Loaded(Example.Run(root, 6000));
+            Assert.Equal("23", third.Groups[1].Value);
+            Assert.NotEqual(second.Groups[2].Value, third.Groups[2].Value);
         }
     }
 }
