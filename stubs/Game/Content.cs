@@ -38,9 +38,10 @@ public static class GameContent
         new GameObject("PlatformTransform").AddComponent<PlatformTransform>().platformPrefab = Platform(true);
         var explosion = new GameObject("Explosion");
         explosion.AddComponent<FixTransform>();
-        explosion.AddComponent<DPhysicsCircle>();
+        explosion.layer = LayerMask.NameToLayer("Explosion");
+        explosion.AddComponent<DPhysicsCircle>().radius = (Fix)2;
         new GameObject("GrenadeExplode").AddComponent<GrenadeExplode>().explosion = explosion.AddComponent<Explosion>();
-        var arrow = new GameObject("Arrow");
+        var arrow = new GameObject("Arrow") { layer = LayerMask.NameToLayer("Projectile") };
         arrow.AddComponent<FixTransform>();
         arrow.AddComponent<DPhysicsCircle>();
         arrow.AddComponent<Projectile>();
@@ -59,7 +60,7 @@ public static class GameContent
 
     static StickyRoundedRectangle Platform(bool animated)
     {
-        var go = new GameObject("Platform");
+        var go = new GameObject("Platform") { layer = LayerMask.NameToLayer("wall") };
         go.AddComponent<FixTransform>();
         go.AddComponent<DPhysicsRoundedRect>();
         go.AddComponent<SpriteRenderer>();
@@ -90,10 +91,48 @@ public static class GameContent
     {
         new GameObject("Updater").AddComponent<Updater>();
         new GameObject("AudioManager").AddComponent<AudioManager>();
+        new GameObject("GameSessionHandler").AddComponent<GameSessionHandler>();
         Fix shift = (Fix)level - (Fix)(ArenaCount / 2);
         Place(false, new Vec2(Fix.Zero, (Fix)(-6)), (Fix)14, Fix.One);
         Place(false, new Vec2((Fix)(-7) + shift, (Fix)2), (Fix)3, Fix.One / (Fix)2L);
         Place(true, new Vec2((Fix)7 + shift, (Fix)3), (Fix)3, Fix.One / (Fix)2L);
+    }
+
+    /// <summary>A slime for each player, spread over the ground, with the player's abilities in its
+    /// slots; "Random" (no prefab) becomes one of the listed abilities.</summary>
+    internal static void SpawnPlayers()
+    {
+        var players = PlayerHandler.Get().PlayerList();
+        for (int n = 0; n < players.Count; n++)
+        {
+            var p = players[n];
+            var go = new GameObject("Slime " + p.Id) { layer = LayerMask.NameToLayer("Player") };
+            var ft = go.AddComponent<FixTransform>();
+            ft.position = p.Position = new Vec2((Fix)(6 * n - 3 * (players.Count - 1)), (Fix)(-4));
+            go.AddComponent<DPhysicsCircle>();
+            var slime = go.AddComponent<SlimeController>();
+            slime.playerNumber = p.Id;
+            Updater.RegisterUpdatable(slime);
+            slime.body = go.AddComponent<PlayerBody>();
+            go.AddComponent<PlayerPhysics>();
+            go.AddComponent<PlayerCollision>();
+            for (int i = 0; i < 3; i++)
+            {
+                var indicator = new GameObject("Ability " + i);
+                indicator.transform.SetParent(go.transform, false);
+                slime.AbilityReadyIndicators[i] = indicator.AddComponent<AbilityReadyIndicator>();
+            }
+            for (int i = 0; i < p.Abilities.Count && i < Settings.Get().NumberOfAbilities; i++)
+            {
+                var entry = abilityIcons.sprites.Find(s => s.associatedGameObject == p.Abilities[i] && p.Abilities[i] != null);
+                if (entry == null) entry = abilityIcons.sprites[Updater.RandomInt(1, abilityIcons.sprites.Count)];
+                var ability = FixTransform.InstantiateFixed(entry.associatedGameObject, ft.position);
+                ability.SetActive(false);
+                slime.abilities.Add(ability.GetComponent<AbilityMonoBehaviour>());
+                slime.AbilityReadyIndicators[i].SetSprite(entry.sprite, true);
+                slime.abilityCooldownTimers[i] = slime.abilities[i].GetCooldown();
+            }
+        }
     }
 
     static void Place(bool animated, Vec2 position, Fix halfWidth, Fix halfHeight)

@@ -237,8 +237,31 @@ public class AnimateVelocity : MonoUpdatable
     }
 }
 
-public class Explosion : MonoUpdatable { public int PlayerOwnerId; }
-public class Projectile : MonoUpdatable { public int PlayerOwnerId; }
+/// <summary>A blast: kills the players it touches when it goes off, then fades.</summary>
+public class Explosion : MonoUpdatable
+{
+    public int PlayerOwnerId;
+    Fix age;
+    protected virtual void Awake() => Updater.RegisterUpdatable(this);
+
+    public override void Init()
+    {
+        var circle = GetComponent<DPhysicsCircle>();
+        var mask = (LayerMask)(1 << LayerMask.NameToLayer("Player"));
+        var hits = new PhysicsParent[16];
+        int n = circle != null ? DetPhysics.Get().CircleCastAll(GetComponent<FixTransform>().position, circle.radius * circle.Scale, mask, ref hits) : 0;
+        for (int i = 0; i < n; i++) hits[i].fixTrans.GetComponent<PlayerCollision>()?.killPlayer(PlayerOwnerId, true, true);
+    }
+
+    public override void UpdateSim(Fix dt) { if ((age += dt) > Fix.One / (Fix)4L) Updater.DestroyFix(gameObject); }
+}
+
+public class Projectile : MonoUpdatable, IPlayerIdHolder
+{
+    public int PlayerOwnerId;
+    public int GetPlayerId() => PlayerOwnerId;
+    public void SetPlayerId(int id) => PlayerOwnerId = id;
+}
 public class BlackHole : MonoUpdatable { public int OwnerId; public Vec2 velocity; }
 
 /// <summary>A player's body: its position and the two velocities the game keeps apart.</summary>
@@ -250,6 +273,7 @@ public class PlayerBody : MonoUpdatable
     public Vec2 topAttachment;
     public Vec2 Velocity => externalVelocity + selfImposedVelocity;
     public Vec2 position { get => GetComponent<FixTransform>().position; set => GetComponent<FixTransform>().position = value; }
+    protected virtual void Awake() => Updater.RegisterUpdatable(this);
     public void AttachRope(GameObject rope, Vec2 attachment) { ropeBody = rope; topAttachment = attachment; }
 }
 
@@ -270,13 +294,23 @@ public class PlayerPhysics : MonoUpdatable
         var body = GetComponent<PlayerBody>();
         if (body == null || !body.simulated) return;
         body.prevPosition = body.position;
+        var player = PlayerHandler.Get().GetPlayer(GetComponent<SlimeController>()?.playerNumber ?? -1);
+        if (IsGrounded())
+        {
+            // Walking with the direction keys; a jump, or walking off the edge, leaves the ground.
+            if (player != null) body.selfImposedVelocity = new Vec2(player.InputVector().x * (Fix)10, player.JumpIsDown() ? (Fix)18 : Fix.Zero);
+            if (player != null && player.JumpIsDown() || ground.rr.Distance(body.position) > (Fix)0.2) ground = null;
+        }
         if (!IsGrounded()) body.selfImposedVelocity = body.selfImposedVelocity + Vec2.down * gravity_accel * gravity_modifier * dt;
         var next = body.position + body.Velocity * dt;
         var under = DetPhysics.Get().PointCheckAllRoundedRects(next);
-        if ((bool)under && body.Velocity.y <= Fix.Zero)
+        var rect = (bool)under ? under.fixTrans.GetComponent<StickyRoundedRectangle>() : null;
+        if (rect != null && body.Velocity.y <= Fix.Zero)
         {
-            ground = under.fixTrans.GetComponent<StickyRoundedRectangle>();
-            body.selfImposedVelocity = Vec2.zero;
+            // Lands on the platform: put back on its surface, falling stops.
+            ground = rect;
+            body.position = next - rect.rr.Normal(next) * rect.rr.Distance(next);
+            body.selfImposedVelocity = new Vec2(body.selfImposedVelocity.x, Fix.Zero);
             body.externalVelocity = Vec2.zero;
             return;
         }

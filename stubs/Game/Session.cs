@@ -38,7 +38,13 @@ public class GameSessionHandler : MonoBehaviour
     public static GameSessionHandler selfRef;
     public static bool SuddenDeathInProgress;
     public static Fix SuddenDeathTimeStamp;
-    private void Awake() => selfRef = this;
+    /// <summary>Starts the level's session: the simulation seed from the clock, then a slime for each player.</summary>
+    private void Awake()
+    {
+        selfRef = this;
+        Updater.InitSeed((uint)System.DateTime.Now.Ticks);
+        GameContent.SpawnPlayers();
+    }
 
     /// <summary>A round is over when at most one player is still alive.</summary>
     public static bool HasGameEnded()

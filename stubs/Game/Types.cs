@@ -104,7 +104,14 @@ public class Updater : MonoBehaviour
 
     static long Mix(long h, Vec2 v) => ((h * 31 + v.x.m_rawValue) * 31) + v.y.m_rawValue;
 
-    private void FixedUpdate() => TickSimulation(SimDeltaTime);
+    float pending;
+
+    /// <summary>Runs as many fixed steps as the frame's scaled time holds.</summary>
+    private void FixedUpdate()
+    {
+        for (pending += Time.deltaTime; pending >= 1f / 60f - 1e-4f && this; pending -= 1f / 60f)
+            TickSimulation(SimDeltaTime);
+    }
 }
 
 /// <summary>The fixed-point position and rotation of an object, copied to its Unity transform each frame.</summary>
@@ -189,7 +196,9 @@ public class Player
 
     readonly InputProfile input = new InputProfile();
     public Vec2 AimVector() => input.Aim;
-    public Vec2 InputVector() => input.Aim;
+    /// <summary>The held direction keys.</summary>
+    public Vec2 InputVector() => input.Move;
+    public bool JumpIsDown() => input.Jump;
     public bool AbilityButtonIsDown(int slot) => input.AbilityDown[slot];
 
     /// <summary>Sets this frame's input as a controller would report it.</summary>
@@ -199,12 +208,15 @@ public class Player
     {
         input.AbilityDown[0] = ability0Down; input.AbilityDown[1] = ability1Down; input.AbilityDown[2] = ability2Down;
         input.Aim = InputProfile.VectorFromJoyStickAngleByte(joystickAngle);
+        input.Jump = jumpDown;
+        input.Move = new Vec2((Fix)((emoteRight ? 1 : 0) - (emoteLeft ? 1 : 0)), (Fix)((emote ? 1 : 0) - (emoteDown ? 1 : 0)));
     }
 
     public class InputProfile
     {
         internal readonly bool[] AbilityDown = new bool[3];
-        internal Vec2 Aim;
+        internal Vec2 Aim, Move;
+        internal bool Jump;
 
         /// <summary>0 means no direction; 1..255 spread a full turn counter-clockwise from the right.</summary>
         public static byte JoyStickAngleByteFromVector(Vec2 v)
@@ -248,6 +260,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
     public AbilityReadyIndicator[] AbilityReadyIndicators = new AbilityReadyIndicator[3];
     public bool isInAbility, suppressInput;
     public bool HasSpawned { get; private set; }
+    readonly bool[] wasDown = new bool[3];
 
     public int GetPlayerId() => playerNumber;
     public void SetPlayerId(int id) => playerNumber = id;
@@ -263,9 +276,25 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
     {
         for (int i = 0; i < abilityCooldownTimers.Length; i++) abilityCooldownTimers[i] += dt;
         var player = PlayerHandler.Get().GetPlayer(playerNumber);
-        if (player == null || suppressInput || !player.CanUseAbilities) return;
-        for (int i = 0; i < abilities.Count && i < 3; i++)
-            if (player.AbilityButtonIsDown(i) && isAbilityCastable(i)) { EnterAbility(i); break; }
+        if (player == null) return;
+        var pos = body != null ? body.position : player.Position;
+        player.Position = pos;
+        // Leaving the arena kills.
+        if (pos.y < (Fix)(-20) || pos.y > (Fix)60 || Fix.Abs(pos.x) > (Fix)40)
+        {
+            GetPlayerCollision()?.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true);
+            if (IsDestroyed) return;
+        }
+        if (suppressInput || !player.CanUseAbilities) return;
+        // A cast starts on a press: the button down now and up on the tick before.
+        int press = -1;
+        for (int i = 0; i < 3; i++)
+        {
+            bool down = player.AbilityButtonIsDown(i);
+            if (down && !wasDown[i] && press < 0 && isAbilityCastable(i)) press = i;
+            wasDown[i] = down;
+        }
+        if (press >= 0) EnterAbility(press);
     }
 
     /// <summary>Casts the ability in a slot and restarts its cooldown unless the ability skips it.</summary>
@@ -277,6 +306,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
         if (instant != null && instant.ignoreNextCooldown) instant.ignoreNextCooldown = false;
         else abilityCooldownTimers[abilityIndex] = Fix.Zero;
         if (instant == null) return;
+        ability.gameObject.SetActive(true);
         var player = PlayerHandler.Get().GetPlayer(playerNumber);
         var phys = GetComponent<PlayerPhysics>();
         isInAbility = true;
