@@ -35,7 +35,7 @@ public static class GameContent
             colors.playerColors[i].playerMaterial = new Material(Shader.Find("Sprites/Default"));
             colors.playerColors[i].playerMaterial.SetColor("_Color", tints[i]);
         }
-        new GameObject("PlatformTransform").AddComponent<PlatformTransform>().platformPrefab = Platform(true);
+        new GameObject("PlatformTransform").AddComponent<PlatformTransform>().platformPrefab = Platform();
         var explosion = new GameObject("Explosion");
         explosion.AddComponent<FixTransform>();
         explosion.layer = LayerMask.NameToLayer("Explosion");
@@ -58,14 +58,14 @@ public static class GameContent
         }
     }
 
-    static StickyRoundedRectangle Platform(bool animated)
+    static StickyRoundedRectangle Platform()
     {
         var go = new GameObject("Platform") { layer = LayerMask.NameToLayer("wall") };
         go.AddComponent<FixTransform>();
         go.AddComponent<DPhysicsRoundedRect>();
         go.AddComponent<SpriteRenderer>();
         go.AddComponent<ResizablePlatform>();
-        if (animated) go.AddComponent<AnimateVelocity>();
+        go.AddComponent<AnimateVelocity>();
         return go.AddComponent<StickyRoundedRectangle>();
     }
 
@@ -85,17 +85,17 @@ public static class GameContent
         grid.recTrans = rect;
     }
 
-    /// <summary>A ground platform and two smaller ones above it; the right one is pulled back
-    /// home by AnimateVelocity. The layout shifts with the level.</summary>
+    /// <summary>A ground platform and two smaller ones above it, each pulled back home by
+    /// AnimateVelocity. The layout shifts with the level.</summary>
     static void BuildArena(int level)
     {
         new GameObject("Updater").AddComponent<Updater>();
         new GameObject("AudioManager").AddComponent<AudioManager>();
         new GameObject("GameSessionHandler").AddComponent<GameSessionHandler>();
         Fix shift = (Fix)level - (Fix)(ArenaCount / 2);
-        Place(false, new Vec2(Fix.Zero, (Fix)(-6)), (Fix)14, Fix.One);
-        Place(false, new Vec2((Fix)(-7) + shift, (Fix)2), (Fix)3, Fix.One / (Fix)2L);
-        Place(true, new Vec2((Fix)7 + shift, (Fix)3), (Fix)3, Fix.One / (Fix)2L);
+        Place(new Vec2(Fix.Zero, (Fix)(-6)), (Fix)14, Fix.One);
+        Place(new Vec2((Fix)(-7) + shift, (Fix)2), (Fix)3, Fix.One / (Fix)2L);
+        Place(new Vec2((Fix)7 + shift, (Fix)3), (Fix)3, Fix.One / (Fix)2L);
     }
 
     /// <summary>A slime for each player, spread over the ground, with the player's abilities in its
@@ -135,11 +135,11 @@ public static class GameContent
         }
     }
 
-    static void Place(bool animated, Vec2 position, Fix halfWidth, Fix halfHeight)
+    static void Place(Vec2 position, Fix halfWidth, Fix halfHeight)
     {
-        var plat = Platform(animated);
+        var plat = Platform();
         plat.GetComponent<FixTransform>().position = position;
         plat.GetComponent<ResizablePlatform>().ResizePlatform(halfHeight, halfWidth, Fix.One / (Fix)4L, true);
-        plat.GetComponent<AnimateVelocity>()?.Initialize(position, Fix.Zero);
+        plat.GetComponent<AnimateVelocity>().Initialize(position, Fix.Zero);
     }
 }

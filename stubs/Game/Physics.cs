@@ -280,7 +280,8 @@ public class PlayerBody : MonoUpdatable
 /// <summary>Gravity, movement and standing on platforms for a player.</summary>
 public class PlayerPhysics : MonoUpdatable
 {
-    public Fix gravity_accel = (Fix)30L, gravity_modifier = Fix.One;
+    /// <summary>Downward speed gained per airborne tick.</summary>
+    public Fix gravity_accel = Fix.One / (Fix)2L, gravity_modifier = Fix.One;
     StickyRoundedRectangle ground;
 
     protected virtual void Awake() => Updater.RegisterUpdatable(this);
@@ -301,7 +302,7 @@ public class PlayerPhysics : MonoUpdatable
             if (player != null) body.selfImposedVelocity = new Vec2(player.InputVector().x * (Fix)10, player.JumpIsDown() ? (Fix)18 : Fix.Zero);
             if (player != null && player.JumpIsDown() || ground.rr.Distance(body.position) > (Fix)0.2) ground = null;
         }
-        if (!IsGrounded()) body.selfImposedVelocity = body.selfImposedVelocity + Vec2.down * gravity_accel * gravity_modifier * dt;
+        if (!IsGrounded()) body.selfImposedVelocity = body.selfImposedVelocity + Vec2.down * gravity_accel * gravity_modifier;
         var next = body.position + body.Velocity * dt;
         var under = DetPhysics.Get().PointCheckAllRoundedRects(next);
         var rect = (bool)under ? under.fixTrans.GetComponent<StickyRoundedRectangle>() : null;

@@ -260,7 +260,8 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
     public AbilityReadyIndicator[] AbilityReadyIndicators = new AbilityReadyIndicator[3];
     public bool isInAbility, suppressInput;
     public bool HasSpawned { get; private set; }
-    readonly bool[] wasDown = new bool[3];
+    // Starts held, so a button already down when the slime spawns needs a release first.
+    readonly bool[] wasDown = { true, true, true };
 
     public int GetPlayerId() => playerNumber;
     public void SetPlayerId(int id) => playerNumber = id;
@@ -268,7 +269,8 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
     public string getCurrentState() => isInAbility ? "ability" : "idle";
 
     public bool isAbilityCastable(int slot) =>
-        slot < abilities.Count && abilities[slot] != null && abilityCooldownTimers[slot] >= abilities[slot].GetCooldown();
+        slot < abilities.Count && abilities[slot] != null && (abilityCooldownTimers[slot] >= abilities[slot].GetCooldown()
+            || (abilities[slot] as InstantAbility)?.ignoreNextCooldown == true);
 
     public override void Init() => HasSpawned = true;
 
