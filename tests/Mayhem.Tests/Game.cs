@@ -57,10 +57,23 @@ namespace Mayhem.Tests
         /// them, and returns what the plug-in logged meanwhile.</summary>
         public static string Run(params string[] commands)
         {
-            string file = Path.Combine(root, "mayhem_cmd.txt"), log = Path.Combine(root, "LogOutput.log");
+            string file = Path.Combine(root, "mayhem_cmd.txt");
             File.WriteAllLines(file, commands);
             for (int i = 0; i < 60 && File.Exists(file); i++) EngineLoop.RunFrame(1f / 60f);
-            string text = File.ReadAllText(log);
+            return NewLog();
+        }
+
+        /// <summary>Runs at most the given frames, stopping early once done holds, and returns
+        /// what the plug-in logged meanwhile.</summary>
+        public static string Frames(int count, Func<bool> done = null)
+        {
+            for (int i = 0; i < count && (done == null || !done()); i++) EngineLoop.RunFrame(1f / 60f);
+            return NewLog();
+        }
+
+        static string NewLog()
+        {
+            string text = File.ReadAllText(Path.Combine(root, "LogOutput.log"));
             string added = text.Substring((int)logRead);
             logRead = text.Length;
             return added;
