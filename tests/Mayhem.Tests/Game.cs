@@ -59,8 +59,7 @@ namespace Mayhem.Tests
         {
             string file = Path.Combine(root, "mayhem_cmd.txt");
             File.WriteAllLines(file, commands);
-            for (int i = 0; i < 60 && File.Exists(file); i++) EngineLoop.RunFrame(1f / 60f);
-            return NewLog();
+            return Frames(60, () => !File.Exists(file));
         }
 
         /// <summary>Runs at most the given frames, stopping early once done holds, and returns
@@ -68,11 +67,6 @@ namespace Mayhem.Tests
         public static string Frames(int count, Func<bool> done = null)
         {
             for (int i = 0; i < count && (done == null || !done()); i++) EngineLoop.RunFrame(1f / 60f);
-            return NewLog();
-        }
-
-        static string NewLog()
-        {
             string text = File.ReadAllText(Path.Combine(root, "LogOutput.log"));
             string added = text.Substring((int)logRead);
             logRead = text.Length;
