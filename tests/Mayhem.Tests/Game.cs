@@ -62,6 +62,10 @@ namespace Mayhem.Tests
             return Frames(60, () => !File.Exists(file));
         }
 
+        /// <summary>Holds the player's first ability button down, or lets it go.</summary>
+        public static void Press(int id, bool down) =>
+            PlayerHandler.Get().GetPlayer(id).ForceSetInputProfile(false, false, false, down, false, false, 0, false, false, false, false);
+
         /// <summary>Runs at most the given frames, stopping early once done holds, and returns
         /// what the plug-in logged meanwhile.</summary>
         public static string Frames(int count, Func<bool> done = null)

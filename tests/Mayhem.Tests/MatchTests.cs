@@ -16,9 +16,6 @@ namespace Mayhem.Tests
 {
     public class MatchTests
     {
-        static void Press(int id, bool down) =>
-            PlayerHandler.Get().GetPlayer(id).ForceSetInputProfile(false, false, false, down, false, false, 0, false, false, false, false);
-
         [Fact]
         public void ScenariosReportEveryCheckPassing()
         {
@@ -34,15 +31,15 @@ namespace Mayhem.Tests
         {
             Game.Run("god", "human 1", "local 1 0 Trampoline Random");
             Game.Frames(120);
-            Press(1, true);
+            Game.Press(1, true);
             Game.Frames(2);
             var pads = new List<SpringPad>();
             Entity.Collect(pads);
             Assert.Equal(1, Entity.Count<SpringPad>(1));
             var first = pads.Single(p => p.OwnerId == 1);
-            Press(1, false);
+            Game.Press(1, false);
             Game.Frames(2);
-            Press(1, true);
+            Game.Press(1, true);
             Game.Frames(2);
             Entity.Collect(pads);
             Assert.Same(first, pads.Single(p => p.OwnerId == 1));
