@@ -44,6 +44,20 @@ namespace Mayhem.Tests
             Assert.Equal("2.4.3" + MayhemConfig.VersionTag, Constants.version);
             var text = Object.FindObjectsOfType<printText>().Single().GetComponent<TMPro.TextMeshProUGUI>();
             Assert.Equal("2.4.3\n<size=60%>+ Mayhem 1.0.0</size>", text.text);
+            Game.Run("scene MainMenu");
+            Assert.Equal("2.4.3" + MayhemConfig.VersionTag, Constants.version);
+
+            // Without ShowLobbyTag only the version is tagged; without TagLobbies nothing is.
+            MayhemConfig.ShowLobbyTag.Value = false;
+            Constants.version = "2.4.3";
+            Game.Run("scene MainMenu");
+            Assert.Equal("2.4.3" + MayhemConfig.VersionTag, Constants.version);
+            Assert.DoesNotContain(Object.FindObjectsOfType<printText>(), p => p.GetComponent<TMPro.TextMeshProUGUI>().text.Contains("<size"));
+            MayhemConfig.TagLobbies.Value = false;
+            Constants.version = "2.4.3";
+            Game.Run("scene MainMenu");
+            MayhemConfig.TagLobbies.Value = MayhemConfig.ShowLobbyTag.Value = true;
+            Assert.Equal("2.4.3", Constants.version);
         }
 
         [Fact]
