@@ -1,7 +1,8 @@
 /*
  * The rules, branches and error paths the jobs rest on, on the stand-in game booted in this
- * process: refunds and cast tracking, entity caps and lifetimes, World queries by Kind, local
- * match specs and level wrapping, ability config values and the icon atlas cells.
+ * process: refunds, recasts and cast tracking, level reset handlers, command file lines, entity
+ * caps and lifetimes, World queries by Kind, local match specs and level wrapping, ability config
+ * values and the icon atlas cells.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -59,6 +60,27 @@ namespace Mayhem.Tests
             Assert.DoesNotContain("failed", log);
             Assert.True(LocalMatch.GodMode);
             Assert.Equal(1, Bots.HumanPlayer);
+            Game.Run("god off", "human 0");
+        }
+
+        [Fact]
+        public void ASecondPressInsideTheRecastWindowEndsTheSpellAndRestartsTheCooldown()
+        {
+            Game.Run("god", "human 1", "local 1 0 Bubble Random");
+            Game.Frames(120);
+            var slime = TestKit.Slime(1);
+            Game.Press(1, true);
+            Game.Frames(2);
+            Game.Press(1, false);
+            Game.Frames(30);
+            Assert.Equal(1, Entity.Count<TrapBubble>(1));
+            Assert.True(slime.isAbilityCastable(0));
+            Game.Press(1, true);
+            Game.Frames(1);
+            Assert.Equal(0, Entity.Count<TrapBubble>(1));
+            Assert.InRange((float)slime.abilityCooldownTimers[0], 0f, 0.1f);
+            Assert.False(slime.isAbilityCastable(0));
+            Game.Press(1, false);
             Game.Run("god off", "human 0");
         }
 
