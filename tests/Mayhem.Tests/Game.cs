@@ -62,6 +62,15 @@ namespace Mayhem.Tests
             return Frames(60, () => !File.Exists(file));
         }
 
+        /// <summary>Starts a god-mode local match where player 1 is played by hand with the given
+        /// abilities, lets the slimes land, and returns player 1's slime.</summary>
+        public static SlimeController HumanMatch(string abilities)
+        {
+            Run("god", "human 1", $"local 1 0 {abilities} Random");
+            Frames(120);
+            return Mayhem.Testing.TestKit.Slime(1);
+        }
+
         /// <summary>Holds the player's first ability button down, or lets it go.</summary>
         public static void Press(int id, bool down) =>
             PlayerHandler.Get().GetPlayer(id).ForceSetInputProfile(false, false, false, down, false, false, 0, false, false, false, false);

@@ -29,8 +29,7 @@ namespace Mayhem.Tests
         [Fact]
         public void ButtonCastPlacesAPadAndASecondPressWaitsForTheCooldown()
         {
-            Game.Run("god", "human 1", "local 1 0 Trampoline Random");
-            Game.Frames(120);
+            Game.HumanMatch("Trampoline");
             Game.Press(1, true);
             Game.Frames(2);
             var pads = new List<SpringPad>();

@@ -22,9 +22,7 @@ namespace Mayhem.Tests
         [Fact]
         public void AMissedCastCostsOnlyTheFailedCastDelayAndIsTrackedUntilTheLevelResets()
         {
-            Game.Run("god", "human 1", "local 1 0 Trampoline Random");
-            Game.Frames(120);
-            var slime = TestKit.Slime(1);
+            var slime = Game.HumanMatch("Trampoline");
             World.Teleport(TestKit.P(1), TestKit.FindOpenSky((Fix)9, Vec2.zero, Fix.Zero));
             Game.Press(1, true);
             Game.Frames(1);
@@ -66,9 +64,7 @@ namespace Mayhem.Tests
         [Fact]
         public void ASecondPressInsideTheRecastWindowEndsTheSpellAndRestartsTheCooldown()
         {
-            Game.Run("god", "human 1", "local 1 0 Bubble Random");
-            Game.Frames(120);
-            var slime = TestKit.Slime(1);
+            var slime = Game.HumanMatch("Bubble");
             Game.Press(1, true);
             Game.Frames(2);
             Game.Press(1, false);
@@ -87,9 +83,7 @@ namespace Mayhem.Tests
         [Fact]
         public void RefillsFollowTheDelayAndAreHeldDuringACast()
         {
-            Game.Run("god", "human 1", "local 1 0 Trampoline Random");
-            Game.Frames(120);
-            var slime = TestKit.Slime(1);
+            var slime = Game.HumanMatch("Trampoline");
             Fix cd = slime.abilities[0].GetCooldown();
             Cooldowns.Refill(slime, 0, cd + Fix.One);
             Assert.Equal(Fix.Zero, slime.abilityCooldownTimers[0]);
