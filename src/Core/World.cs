@@ -184,8 +184,9 @@ namespace Mayhem.Core
             if (mask != 0 && det != null)
             {
                 int n = det.CircleCastAll(center, radius, (LayerMask)mask, ref hitBuffer);
-                // When a cast fills the buffer, its size is doubled for later queries.
-                if (n >= hitBuffer.Length) hitBuffer = new PhysicsParent[hitBuffer.Length * 2];
+                // When a cast fills the buffer, its size is doubled for later queries, keeping this
+                // query's hits.
+                if (n >= hitBuffer.Length) System.Array.Resize(ref hitBuffer, hitBuffer.Length * 2);
                 for (int k = 0; k < n; k++)
                 {
                     if (!Classify(hitBuffer[k], out var t)) continue;

@@ -140,10 +140,19 @@ namespace Mayhem.Testing
             }
 
             // The game reads every player's abilities up to Settings.NumberOfAbilities,
-            // so use the first player's ability count for the match.
+            // so the match uses the longest list and shorter ones are filled up with Random.
+            int most = 0;
+            foreach (var pl in players) most = Mathf.Max(most, pl.Abilities.Count);
+            int random = full.IndexOf("Random");
+            foreach (var pl in players)
+                while (pl.Abilities.Count < most)
+                {
+                    pl.Abilities.Add(full.sprites[random].associatedGameObject);
+                    pl.AbilityIcons.Add(full.sprites[random].sprite);
+                }
             if (savedAbilityCount < 0)
                 savedAbilityCount = Settings.Get().TrueNumberOfAbilities;
-            Settings.Get().NumberOfAbilities = players[0].Abilities.Count;
+            Settings.Get().NumberOfAbilities = most;
 
             GameLobby.isOnlineGame = false;
             GameLobby.isPlayingAReplay = false;

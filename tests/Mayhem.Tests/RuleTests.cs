@@ -166,7 +166,7 @@ namespace Mayhem.Tests
         }
 
         [Fact]
-        public void LocalMatchSpecsBecomeTwoToFourPlayersAndLevelsWrap()
+        public void LocalMatchSpecsBecomeTwoToFourPlayersWithEqualAbilityListsAndLevelsWrap()
         {
             string log = Game.Run("local 1 0 Jet_Stream,Echo,Chain,Anvil");
             Assert.Contains("at most 3 abilities per player", log);
@@ -176,9 +176,17 @@ namespace Mayhem.Tests
             Assert.Equal(2, players.Count);
             Assert.Equal(new[] { "Jet Stream", "Echo" }, players[0].AbilityIcons.Select(s => s.name));
             var full = AbilityRegistry.FullList;
-            Assert.Same(full.sprites[full.IndexOf("Random")].sprite, players[1].AbilityIcons.Single());
+            var random = full.sprites[full.IndexOf("Random")].sprite;
+            Assert.Equal(new[] { random, random }, players[1].AbilityIcons);
             Assert.Equal(2, Settings.Get().NumberOfAbilities);
             Assert.Equal(5, GameSession.CurrentLevel());
+
+            // A later player with more abilities than the first keeps them all.
+            Game.Run("local 1 0 Echo Jet_Stream,Chain");
+            Assert.Same(random, players[0].AbilityIcons[1]);
+            Assert.Equal(2, Settings.Get().NumberOfAbilities);
+            Game.Frames(2);
+            Assert.Equal(2, TestKit.Slime(2).abilities.Count);
 
             Game.Run("local 1 13 Random Random Random Random Random");
             Assert.Equal(4, PlayerHandler.Get().PlayerList().Count);
