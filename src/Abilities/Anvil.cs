@@ -82,7 +82,7 @@ namespace Mayhem.Abilities
             }
             // A slam needs a landing this tick after an airborne tick, with the fastest fall above
             // 10.
-            if (grounded && wasAirborne && airSpeed > (BoplFixedMath.Fix)10) Slam(me);
+            if (grounded && wasAirborne && airSpeed > 10) Slam(me);
             if (grounded) airSpeed = BoplFixedMath.Fix.Zero;
             wasAirborne = !grounded;
         }
@@ -100,7 +100,7 @@ namespace Mayhem.Abilities
                 if (t.Kind == Kind.ModEntity && !t.Mod.Movable) continue;
                 // Platforms are pushed straight down instead, through the quarter damping in
                 // Nudge.
-                if (t.Kind == Kind.Platform) { World.Nudge(t, Vec2.down * (BoplFixedMath.Fix)30); continue; }
+                if (t.Kind == Kind.Platform) { World.Nudge(t, Vec2.down * 30); continue; }
                 // Falloff runs from 1 at the centre to 0.5 at the edge. With radius 5 and force
                 // 30, a player 2.5 units to the right gets falloff 0.75 and velocity (1,
                 // 1)·0.7·30·0.75 = (15.75, 15.75) before SetVelocity halves the vertical part.
@@ -110,8 +110,8 @@ namespace Mayhem.Abilities
             }
             Stats.Hit("anvil.slam");  // counted once, not once per victim
             Fx.Sound("meteor_dash");
-            Puff.Ring((Vector2)me.Position, Color.white, (float)radius * 2f, 0.3f);
-            Puff.Ring((Vector2)me.Position, Tint, (float)radius * 1.4f, 0.25f);
+            Puff.Ring(me.Position, Color.white, (float)radius * 2f, 0.3f);
+            Puff.Ring(me.Position, Tint, (float)radius * 1.4f, 0.25f);
         }
     }
 }

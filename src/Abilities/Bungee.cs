@@ -169,14 +169,14 @@ namespace Mayhem.Abilities
             // Rest is 60% of the gap at attachment, but never below 2. A 10-unit gap gives rest 6
             // and a 3-unit gap gives 2, so any cord longer than 2 units starts out stretched and
             // pulling.
-            rest = Fix.Max((Fix)2L, Vec2.Magnitude(a.Position - b.Position) * (Fix)0.6);
+            rest = Fix.Max(2, Vec2.Magnitude(a.Position - b.Position) * (Fix)0.6);
             line = Fx.Line(gameObject, Fx.Lighten(Tint, 0.2f), 0.16f, Segments, "effect", 11);
         }
 
         private void LateUpdate()
         {
             if (line == null || IsDestroyed) return;
-            Vector2 p0 = (Vector2)a.Position, p1 = (Vector2)b.Position;
+            Vector2 p0 = a.Position, p1 = b.Position;
             Vector2 delta = p1 - p0;
             float len = delta.magnitude;
 
@@ -210,7 +210,7 @@ namespace Mayhem.Abilities
             Position = a.Position + span * (Fix)0.5;
 
             // Too far apart for the cord.
-            if (dist > (Fix)40L) { End(snap: false); return; }
+            if (dist > 40) { End(snap: false); return; }
 
             // Above rest the cord is pulling: nudge both ends together in proportion
             // to how far past its allowance the span has gone. Below rest it does nothing.
@@ -262,7 +262,7 @@ namespace Mayhem.Abilities
                 }
                 Stats.Hit("bungee.snap");
                 Fx.Sound("hookshotLetGo");
-                Puff.Ring((Vector2)Position, Tint, 2.5f, 0.25f);
+                Puff.Ring(Position, Tint, 2.5f, 0.25f);
             }
 
             // This runs on every ending, snapped or not, so the ability always gets to clear its

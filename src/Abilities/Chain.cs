@@ -105,7 +105,7 @@ namespace Mayhem.Abilities
             Fix start = Vec2.Magnitude(a.Position - b.Position);
             // A 1-unit gap gives 3, a 4-unit gap gives 5, and a 9-unit gap is capped at the
             // default 7.
-            maxLen = Fix.Clamp(start + Fix.One, (Fix)3L, Chain.MaxLength.V);
+            maxLen = Fix.Clamp(start + Fix.One, 3, Chain.MaxLength.V);
 
             // Seeding these with the current velocities means the first tick only measures change
             // since linking, not the speed each end already had.
@@ -140,7 +140,7 @@ namespace Mayhem.Abilities
             // not walking) is partly passed to the other.
             Vec2 va = a.Velocity, vb = b.Velocity;
             Vec2 dVa = va - lastVa, dVb = vb - lastVb;
-            Fix threshold = (Fix)12L;
+            Fix threshold = 12;
 
             // A change above 12 within one tick counts as a hit. With the default share, a jump of
             // 20 nudges the other end by 10.
@@ -172,7 +172,7 @@ namespace Mayhem.Abilities
         private void Break()
         {
             Fx.Sound("hookshotLetGo");
-            Puff.Burst((Vector2)Position, Color.gray, 1f, 0.2f);
+            Puff.Burst(Position, Color.gray, 1f, 0.2f);
             Despawn();
         }
 

@@ -40,7 +40,7 @@ namespace Mayhem.Abilities
 
             // Seconds is turned into ticks at 60 per second and clamped between 30 and 239, so the
             // default 2.5 gives 150.
-            int ticks = Mathf.Clamp((int)(long)(Seconds.V * (Fix)60L), 30, 239);
+            int ticks = Mathf.Clamp((int)(Seconds.V * 60), 30, 239);
 
             // History may be shorter than asked for - a fresh round, or a
             // just-revived player whose history has cleared. Use what there is.
@@ -66,7 +66,7 @@ namespace Mayhem.Abilities
             live.Path = path;
             // Lifetime matches the path length at 60 steps per second, so 150 ticks last 2.5
             // seconds.
-            live.Lifetime = (Fix)ticks / (Fix)60L;
+            live.Lifetime = (Fix)ticks / 60;
             live.Source = this;
 
             OpenRecastWindow();
@@ -99,11 +99,8 @@ namespace Mayhem.Abilities
 
         protected override void OnSpawned()
         {
-            Player owner = Owner;
-            Color c = Tint;
-
             // Pale and slightly ethereal - it never reaches full opacity.
-            SpriteRenderer body   = Fx.Add(gameObject, Fx.Disc, Fx.WithAlpha(c, 0.55f), 1.6f, "Player", -2, "ghost");
+            SpriteRenderer body   = Fx.Add(gameObject, Fx.Disc, Fx.WithAlpha(Tint, 0.55f), 1.6f, "Player", -2, "ghost");
             Fx.Add(body.gameObject, Fx.RingOf(0.1f), Fx.WithAlpha(Color.white, 0.7f), 1.05f, "Player", -1, "fx");
 
             // Little blank eyes, so it reads as a body and not a hole in the map.
@@ -122,14 +119,14 @@ namespace Mayhem.Abilities
         {
             // The ghost finishes once it reaches the last index, so a path of n entries gives n-1
             // moves. A null Path finishes on the first tick.
-            if (Path == null || step >= (int)Path.Length - 1) { Finish(); return; }
+            if (Path == null || step >= Path.Length - 1) { Finish(); return; }
 
             step++;
             Vec2 was = Position;
             Position = Path[step];
             // The displacement this tick times 60 gives a velocity in units per second, which
             // feeds the shove.
-            Vec2 move = (Position - was) * (Fix)60L;
+            Vec2 move = (Position - was) * 60;
 
             World.Query(Position, Radius, Kind.Player | Kind.Projectile | Kind.Boulder | Kind.ModEntity, things);
             for (int i = 0; i < things.Count; i++)
@@ -166,7 +163,7 @@ namespace Mayhem.Abilities
                     World.SetVelocity(in t, v);
                     Fx.Sound("rockBounce");
                 }
-                Puff.Ring((Vector2)t.Position, Tint, 1.8f, 0.2f);
+                Puff.Ring(t.Position, Tint, 1.8f, 0.2f);
             }
         }
 
@@ -180,8 +177,8 @@ namespace Mayhem.Abilities
                 Vec2 was = p.Position;
                 World.Teleport(in p, Position);
                 World.SetVelocity(in p, Vec2.zero);
-                Puff.Ring((Vector2)was, Tint, 3f, 0.3f);
-                Puff.Ring((Vector2)Position, Tint, 3f, 0.3f);
+                Puff.Ring(was, Tint, 3f, 0.3f);
+                Puff.Ring(Position, Tint, 3f, 0.3f);
                 Stats.Hit("echo.swap");
                 Fx.Sound("swap");
             }
@@ -193,7 +190,7 @@ namespace Mayhem.Abilities
         private void Finish()
         {
             Source?.Finished(this);
-            Puff.Burst((Vector2)Position, Fx.WithAlpha(Tint, 0.5f), 1.6f, 0.25f);
+            Puff.Burst(Position, Fx.WithAlpha(Tint, 0.5f), 1.6f, 0.25f);
             Despawn();
         }
 

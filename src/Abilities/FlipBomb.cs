@@ -27,7 +27,7 @@ namespace Mayhem.Abilities
             // The added upward 8 lofts the throw so it arcs even when aimed flat. Aiming straight
             // right with the defaults gives a velocity of (24, 8).
             shell.Velocity = ctx.Aim * ThrowSpeed.V + Vec2.up * 8;
-            shell.Lifetime = (Fix)3L;
+            shell.Lifetime = 3;
             Fx.Sound("throwSmallItem");
         }
     }

@@ -80,7 +80,7 @@ namespace Mayhem.Abilities
                 c.transform.localPosition = new Vector3((i - 1.5f) * diameter * 0.18f, 0, 0);
                 c.gameObject.AddComponent<RiseLoop>().Height = diameter * 0.35f;
             }
-            Puff.Ring((Vector2)Position, new Color(0.7f, 0.5f, 1f), diameter, 0.4f);
+            Puff.Ring(Position, new Color(0.7f, 0.5f, 1f), diameter, 0.4f);
         }
 
         protected override void Tick(Fix dt)
@@ -101,7 +101,7 @@ namespace Mayhem.Abilities
                         // pull. For example, a pull of 20 becomes 10 on a space level, and then 20
                         // is added upward.
                         if (Constants.isSpaceLevel) pull *= (Fix)0.5;
-                        t.PBody.selfImposedVelocity += Vec2.up * pull * (Fix)2;
+                        t.PBody.selfImposedVelocity += Vec2.up * pull * 2;
                         Stats.Hit("flipbomb.playerTick");
                         break;
 
@@ -110,7 +110,7 @@ namespace Mayhem.Abilities
                     case Kind.ModEntity:
                         // Movable mod projectiles are lifted too, except flip bombs themselves.
                         if (t.Mod is Ballistic b && b.Movable && !(t.Mod is FlipBombShell))
-                            World.Nudge(t, Vec2.up * b.Gravity * (Fix)2 * dt);
+                            World.Nudge(t, Vec2.up * b.Gravity * 2 * dt);
                         break;
 
                     default:
@@ -121,7 +121,7 @@ namespace Mayhem.Abilities
                             // gets none. With g = 30, each tick adds 60 * dt upward, which leaves
                             // a net 30 upward after the body's own gravity.
                             Fix g = Fix.Abs(DetPhysics.Get().gravityAccel) * t.Body.gravityScale;
-                            World.Nudge(t, Vec2.up * g * (Fix)2 * dt);
+                            World.Nudge(t, Vec2.up * g * 2 * dt);
                             Stats.Hit("flipbomb.projectileTick");
                         }
                         break;

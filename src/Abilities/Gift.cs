@@ -41,7 +41,7 @@ namespace Mayhem.Abilities
             var box = Entity.Spawn<GiftBox>(ctx.Position + ctx.Up * (Fix)0.5, ctx.PlayerId, ctx.Color);
             box.SetBait(bait);
             // A lob of 8 along the aim plus 10 upward; an aim of (1,0) gives a velocity of (8,10).
-            box.Velocity = ctx.Aim * (Fix)8 + Vec2.up * (Fix)10;
+            box.Velocity = ctx.Aim * 8 + Vec2.up * 10;
             box.Lifetime = Duration.V;
             Fx.Sound("throwSmallItem");
         }
@@ -77,7 +77,7 @@ namespace Mayhem.Abilities
                 // Query order decides the outcome. The first non-player found pops the box and
                 // ends the tick, even if a rival is also in range. Players on the owner's team are
                 // passed over.
-                if (t.Kind != Kind.Player) { Puff.Burst((Vector2)Position, Color.white, 2f, 0.2f); Fx.Sound("smallError"); Despawn(); return; }
+                if (t.Kind != Kind.Player) { Puff.Burst(Position, Color.white, 2f, 0.2f); Fx.Sound("smallError"); Despawn(); return; }
                 if (!World.SameTeam(t.PlayerId, OwnerId)) { Spring(t); return; }
             }
         }
@@ -91,8 +91,8 @@ namespace Mayhem.Abilities
             World.SetVelocity(victim, Vec2.up * Gift.Launch.V + side);
             Stats.Hit("gift.spring");
             Fx.Sound("meteor_jump");
-            Puff.Ring((Vector2)Position, Tint, 4f, 0.3f);
-            Puff.At((Vector2)Position, Fx.Star, Fx.Lighten(Tint, 0.3f), 1f, 3.2f, 0.35f);
+            Puff.Ring(Position, Tint, 4f, 0.3f);
+            Puff.At(Position, Fx.Star, Fx.Lighten(Tint, 0.3f), 1f, 3.2f, 0.35f);
             Despawn();
         }
     }

@@ -41,7 +41,7 @@ namespace Mayhem.Abilities
                 Fx.Sound("smallError");
                 // With nothing in reach, the ring shows the full grab area, with a diameter of
                 // twice Range.
-                Puff.Ring((Vector2)ctx.Position, ctx.Color.WithAlpha(0.4f), (float)Range.V * 2f, 0.3f);
+                Puff.Ring(ctx.Position, ctx.Color.WithAlpha(0.4f), (float)Range.V * 2f, 0.3f);
                 return;
             }
             World.TakeOwnership(best, ctx.PlayerId);

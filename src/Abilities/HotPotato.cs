@@ -27,7 +27,7 @@ namespace Mayhem.Abilities
             // It spawns 1.2 along the aim, clear of the thrower, with an extra 8 upward to give
             // the throw an arc.
             var p = Entity.Spawn<Potato>(ctx.Position + ctx.Aim * (Fix)1.2, ctx.PlayerId, ctx.Color);
-            p.Velocity = ctx.Aim * ThrowSpeed.V + Vec2.up * (Fix)8;
+            p.Velocity = ctx.Aim * ThrowSpeed.V + Vec2.up * 8;
             p.Lifetime = Fuse.V;
             p.Thrower = ctx.PlayerId;
             Fx.Sound("throwSmallItem");
@@ -84,7 +84,7 @@ namespace Mayhem.Abilities
             if (holder >= 0)
             {
                 // If the holder can't be found, the potato drops loose with a small upward pop.
-                if (!World.FindPlayer(holder, Position, out var hp)) { holder = -1; Velocity = Vec2.up * (Fix)6; return; }
+                if (!World.FindPlayer(holder, Position, out var hp)) { holder = -1; Velocity = Vec2.up * 6; return; }
                 Position = hp.Position + Vec2.up * (Fix)1.1;
                 // A new holder keeps the potato for at least PassDelay.
                 if (Age - heldSince < HotPotato.PassDelay.V) return;
@@ -94,7 +94,7 @@ namespace Mayhem.Abilities
                 // who just passed it only at 1.0 s.
                 for (int i = 0; i < things.Count; i++)
                     if (things[i].PlayerId != holder &&
-                        !(things[i].PlayerId == previousHolder && Age - heldSince < HotPotato.PassDelay.V * (Fix)2))
+                        !(things[i].PlayerId == previousHolder && Age - heldSince < HotPotato.PassDelay.V * 2))
                     { Grab(things[i].PlayerId); Fx.Sound("hookshotLetGo"); break; }
                 return;
             }
@@ -119,7 +119,7 @@ namespace Mayhem.Abilities
             // decides where the potato sits.
             Unland();
             Velocity = Vec2.zero;
-            Puff.Ring((Vector2)Position, Tint, 2f, 0.2f);
+            Puff.Ring(Position, Tint, 2f, 0.2f);
             Stats.Hit(previousHolder >= 0 ? "potato.pass" : "potato.stick");
         }
 
@@ -131,9 +131,9 @@ namespace Mayhem.Abilities
             // instead. Thrower, not the holder, is passed to the explosion.
             if (!Vanilla.Explode(Position, Thrower, (Fix)1.5))
             {
-                World.Query(Position, (Fix)3, Kind.Player, things);
+                World.Query(Position, 3, Kind.Player, things);
                 for (int i = 0; i < things.Count; i++)
-                    World.Nudge(things[i], Vec2.NormalizedSafe(things[i].Position - Position) * (Fix)40);
+                    World.Nudge(things[i], Vec2.NormalizedSafe(things[i].Position - Position) * 40);
             }
             Despawn();
         }

@@ -30,7 +30,7 @@ namespace Mayhem.Abilities
             rect = r;
             slot = s;
             anim = r.GetComponent<AnimateVelocity>();
-            Puff.Ring((Vector2)Position, Tint, 4f, 0.3f);
+            Puff.Ring(Position, Tint, 4f, 0.3f);
         }
 
         protected override void Tick(Fix dt)

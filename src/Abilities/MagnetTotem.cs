@@ -68,14 +68,14 @@ namespace Mayhem.Abilities
                 // The first term pulls toward the totem (-n). The second removes 3*dt of the
                 // current velocity per tick, so at dt = 1/60 about 5% of the speed is shed each
                 // tick.
-                World.Nudge(other, -n * Polarity.Pull.V * fall * dt - v * (Fix)3L * dt);
+                World.Nudge(other, -n * Polarity.Pull.V * fall * dt - v * 3 * dt);
             }
         }
 
         protected override void Expire()
         {
             Fx.Sound("magnetCancel");
-            Puff.Ring((Vector2)Position, Tint, 4f, 0.3f);
+            Puff.Ring(Position, Tint, 4f, 0.3f);
             Despawn();
         }
     }

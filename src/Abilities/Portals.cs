@@ -98,7 +98,7 @@ namespace Mayhem.Abilities
             ring.gameObject.AddComponent<Spin>().DegreesPerSecond = 200;
             var inner = Fx.Add(gameObject, Fx.DashedRing, Color.white, d * 0.7f, "effect", 5, "fx");
             inner.gameObject.AddComponent<Spin>().DegreesPerSecond = -320;
-            Puff.Ring((Vector2)Position, Tint, d * 1.6f, 0.35f);
+            Puff.Ring(Position, Tint, d * 1.6f, 0.35f);
         }
 
         private static readonly List<Thing> things = new List<Thing>(32);
@@ -145,8 +145,8 @@ namespace Mayhem.Abilities
                 // straight back.
                 Partner.MarkInside(t.Key);
                 Stats.Hit("portals.teleport.", t.Kind);
-                Puff.Ring((Vector2)Position, Tint, 2.6f, 0.25f);
-                Puff.Ring((Vector2)Partner.Position, Partner.Tint, 2.6f, 0.25f);
+                Puff.Ring(Position, Tint, 2.6f, 0.25f);
+                Puff.Ring(Partner.Position, Partner.Tint, 2.6f, 0.25f);
                 if (t.Kind == Kind.Player) Fx.Sound("teleport2");
             }
             // Anything not seen this tick drops out of the list, so leaving and entering again
@@ -165,7 +165,7 @@ namespace Mayhem.Abilities
             // Only an entrance that never got its exit tells the ability, which frees the next
             // cast to start a fresh pair.
             if (!Linked && Source != null) Source.EntranceExpired(this);
-            Puff.Burst((Vector2)Position, Tint.WithAlpha(0.6f), 2f, 0.2f);
+            Puff.Burst(Position, Tint.WithAlpha(0.6f), 2f, 0.2f);
             Despawn();
             // A linked ring takes its partner down with it.
             if (Linked && !Partner.IsDestroyed) Partner.Despawn();

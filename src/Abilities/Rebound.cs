@@ -55,15 +55,15 @@ namespace Mayhem.Abilities
                     // Things faster than 2 are reversed. Slower ones are sent outward at 12, and
                     // with the default SpeedUp of 1.2 that becomes 14.4. A projectile at speed 20
                     // leaves at 24.
-                    var reflected = speed > (Fix)2L ? -v : away * (Fix)12L;
+                    var reflected = speed > 2 ? -v : away * 12;
                     World.SetVelocity(t, reflected * SpeedUp.V);
                     World.TakeOwnership(t, ctx.PlayerId);
                     Stats.Hit("rebound.reflect");
                 }
             }
             Fx.Sound("magnetShoot");
-            Puff.Ring((Vector2)ctx.Position, ctx.Color, (float)radius * 2f, 0.3f);
-            Puff.Ring((Vector2)ctx.Position, Color.white, (float)radius * 1.6f, 0.22f);
+            Puff.Ring(ctx.Position, ctx.Color, (float)radius * 2f, 0.3f);
+            Puff.Ring(ctx.Position, Color.white, (float)radius * 1.6f, 0.22f);
         }
     }
 }

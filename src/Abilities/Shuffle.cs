@@ -110,7 +110,7 @@ namespace Mayhem.Abilities
                 {
                     World.Teleport(distinct[i], homes[perm[i]]);
                     // The ring marks each original spot.
-                    Puff.Ring((Vector2)homes[i], Tint, 3f, 0.35f);
+                    Puff.Ring(homes[i], Tint, 3f, 0.35f);
                 }
                 Stats.Hit("shuffle.done");
                 Fx.Sound("teleport");

@@ -64,7 +64,7 @@ namespace Mayhem.Abilities
             var eye = Fx.Add(core.gameObject, Fx.RingOf(0.2f), Color.white, 1.4f, "effect", 6, "fx");
             eye.gameObject.AddComponent<Spin>().DegreesPerSecond = -360;
             core.gameObject.AddComponent<Pulse>().Amount = 0.15f;
-            Puff.Ring((Vector2)Position, Tint, d * 2f, 0.4f);
+            Puff.Ring(Position, Tint, d * 2f, 0.4f);
         }
 
         protected override void Tick(Fix dt)
@@ -88,7 +88,7 @@ namespace Mayhem.Abilities
                 // For example, a projectile 3 units away at dt = 1/60 gets 140 × 0.333 × 3 / 60 ≈
                 // 2.3 per tick. A player at the same spot gets 0.5, and an affector gets 30% of
                 // the projectile value, about 0.7.
-                World.Nudge(t, dir * k * falloff * (Fix)3L * dt);
+                World.Nudge(t, dir * k * falloff * 3 * dt);
                 if (t.Kind != Kind.Player) Stats.Hit("slingshot.bendTick");
             }
         }
@@ -107,8 +107,8 @@ namespace Mayhem.Abilities
                 else World.SetVelocity(t, v * Slingshot.FlingBoost.V);
             }
             Fx.Sound("blackholeNoClap");
-            Puff.Burst((Vector2)Position, Tint.Lighten(0.4f), 2.5f, 0.25f);
-            Puff.Ring((Vector2)Position, Color.white, (float)Slingshot.RadiusP.V * 2.2f, 0.35f);
+            Puff.Burst(Position, Tint.Lighten(0.4f), 2.5f, 0.25f);
+            Puff.Ring(Position, Color.white, (float)Slingshot.RadiusP.V * 2.2f, 0.35f);
             Despawn();
         }
     }

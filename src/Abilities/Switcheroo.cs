@@ -99,17 +99,17 @@ namespace Mayhem.Abilities
             World.SetVelocity(target, myV);
             Stats.Hit("switcheroo.swap");
             Fx.Sound("swap");
-            Puff.Ring((Vector2)mySpot, Tint, 3.2f, 0.35f);
-            Puff.Ring((Vector2)theirSpot, Tint, 3.2f, 0.35f);
+            Puff.Ring(mySpot, Tint, 3.2f, 0.35f);
+            Puff.Ring(theirSpot, Tint, 3.2f, 0.35f);
             // The extra burst marks the target's old spot, which is where the caster now stands.
-            Puff.Burst((Vector2)theirSpot, Color.white, 1.4f, 0.2f);
+            Puff.Burst(theirSpot, Color.white, 1.4f, 0.2f);
             Despawn();
             return true;
         }
 
         private void Fizzle()
         {
-            Puff.Burst((Vector2)Position, Tint.WithAlpha(0.8f), 1.2f, 0.2f);
+            Puff.Burst(Position, Tint.WithAlpha(0.8f), 1.2f, 0.2f);
             Despawn();
         }
 

@@ -43,7 +43,7 @@ namespace Mayhem.Abilities
         protected override void Cast(in CastContext ctx)
         {
             // For a caster at (0,0) aiming (1,0), the search centres on (2,0), not on the caster.
-            Vec2 center = ctx.Position + ctx.Aim * (Fix)2L;
+            Vec2 center = ctx.Position + ctx.Aim * 2;
             World.Query(center, Range.V, Kind.Player, players);
             // best starts at Fix.MaxValue, so the first rival always wins the first comparison;
             // any is needed because a default Thing is not a real target.
@@ -510,8 +510,8 @@ namespace Mayhem.Abilities
         {
             Entity.Cap<PinataBody>(ctx.PlayerId, 0);
             // Close enough to swing at, not close enough to squash the shooter against it.
-            Vec2 pos = ctx.Position + ctx.Aim * (Fix)3L + Vec2.up * (Fix)1L;
-            if (World.InsideGround(pos)) pos = ctx.Position + Vec2.up * (Fix)2L;
+            Vec2 pos = ctx.Position + ctx.Aim * 3 + Vec2.up * 1;
+            if (World.InsideGround(pos)) pos = ctx.Position + Vec2.up * 2;
             PinataBody p = Entity.Spawn<PinataBody>(pos, ctx.PlayerId, ctx.Color);
             // When Lifetime runs out, Expire calls Burst with whatever hits have built up.
             p.Lifetime = Duration.V;
@@ -544,7 +544,7 @@ namespace Mayhem.Abilities
         /// <summary>
         /// Zero hits give 0.9, and three hits give 1.35.
         /// </summary>
-        public override Fix Radius { get { return (Fix)0.9 + (Fix)hits * (Fix)0.15; } }
+        public override Fix Radius { get { return (Fix)0.9 + hits * (Fix)0.15; } }
 
         protected override void OnSpawned()
         {
@@ -602,7 +602,7 @@ namespace Mayhem.Abilities
                     // Players count once per cooldown window so it cannot be machine gunned.
                     if (BumpCooling(t.Key)) continue;
                     SetBump(t.Key, Age + (Fix)0.6);
-                    World.Nudge(in t, away * (Fix)14L);
+                    World.Nudge(in t, away * 14);
                     Hit();
                 }
                 else
@@ -669,8 +669,8 @@ namespace Mayhem.Abilities
             if (IsDestroyed) return;
             // Two hits give a reach of 4.6 and a blast of 16 + 16 = 32. Five hits give a reach of
             // 7 and a blast of 56.
-            Fix reach = (Fix)3L + (Fix)hits * (Fix)0.8;
-            Fix blast = Pinata.BaseBlast.V + (Fix)hits * Pinata.BlastPerHit.V;
+            Fix reach = 3 + hits * (Fix)0.8;
+            Fix blast = Pinata.BaseBlast.V + hits * Pinata.BlastPerHit.V;
             World.Query(Position, reach, Kind.Player | Kind.Projectile | Kind.Boulder | Kind.ModEntity, things);
             for (var i = 0; i < things.Count; i++)
             {
@@ -680,7 +680,7 @@ namespace Mayhem.Abilities
                 if (away == Vec2.zero) away = Vec2.up;
                 // Velocity is replaced rather than added to, with an extra 6 upward on top of the
                 // outward blast.
-                World.SetVelocity(in t, away * blast + Vec2.up * (Fix)6L);
+                World.SetVelocity(in t, away * blast + Vec2.up * 6);
             }
             Stats.Hit("pinata.burst");
             Fx.Sound("smokeBombExplosion");
@@ -722,7 +722,7 @@ namespace Mayhem.Abilities
         {
             Entity.Cap<MagnetTotem>(ctx.PlayerId, 0);
             // Out in front, or on top of you if that spot is in a wall.
-            Vec2 pos = ctx.Position + ctx.Aim * (Fix)2L;
+            Vec2 pos = ctx.Position + ctx.Aim * 2;
             if (World.InsideGround(pos)) pos = ctx.Position;
             MagnetTotem t = Entity.Spawn<MagnetTotem>(pos, ctx.PlayerId, ctx.Color);
             // Duration sets how long the totem lasts.

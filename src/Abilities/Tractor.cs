@@ -35,7 +35,7 @@ namespace Mayhem.Abilities
             var av = trans.GetComponent<AnimateVelocity>();
             // A platform hit closer than 3 units is refused; a hit at 2.5 units fails even if the
             // platform can move.
-            if (av == null || !av.HomeIsMovable || hit.nearDist < (Fix)3L)
+            if (av == null || !av.HomeIsMovable || hit.nearDist < 3)
             {
                 Fx.Sound("smallError");
                 Cooldowns.Refill(ctx.Slime, ctx.Slot);

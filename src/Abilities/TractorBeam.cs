@@ -51,8 +51,8 @@ namespace Mayhem.Abilities
             if (Age > Tractor.PullTime.V) return;
             Vec2 to = owner.Position - Position;
             Fix dist = Vec2.Magnitude(to);
-            if (dist <= (Fix)3L) return;
-            Vec2 step = to / dist * Fix.Min(Tractor.Speed.V * dt, dist - (Fix)3L);
+            if (dist <= 3) return;
+            Vec2 step = to / dist * Fix.Min(Tractor.Speed.V * dt, dist - 3);
             Grabbed.HomePosition += step;
             moved += step;
             Stats.Hit("tractor.pullTick");

@@ -56,7 +56,7 @@ namespace Mayhem.Abilities
         protected override void Tick(Fix dt)
         {
             Fix half = Trampoline.HalfWidth.V;
-            World.Query(Position, half + (Fix)2, Kind.Player, things);
+            World.Query(Position, half + 2, Kind.Player, things);
             Vec2 side = Vec2.MulByI(up);
             for (int i = 0; i < things.Count; i++)
             {
@@ -65,10 +65,10 @@ namespace Mayhem.Abilities
                 Fix above = Vec2.Dot(rel, up);
                 // Only a player over the pad, at most two units up and moving toward it, bounces;
                 // someone standing on it is left alone.
-                if (above < Fix.Zero || above > (Fix)2 || Fix.Abs(Vec2.Dot(rel, side)) > half) continue;
+                if (above < Fix.Zero || above > 2 || Fix.Abs(Vec2.Dot(rel, side)) > half) continue;
                 if (Vec2.Dot(World.GetVelocity(t), up) >= Fix.Zero) continue;
                 World.SetVelocity(t, up * Trampoline.BounceSpeed.V);
-                Puff.Ring((Vector2)Position, Tint, 3f, 0.25f);
+                Puff.Ring(Position, Tint, 3f, 0.25f);
                 Stats.Hit("trampoline.bounce");
             }
         }

@@ -109,7 +109,7 @@ namespace Mayhem.Abilities
                 // The sign alternates with list index, so neighbouring held things circle in
                 // opposite directions. The rel*3 term pulls each one toward the centre at three
                 // times its offset.
-                Fix spin = (Fix)(i % 2 == 0 ? 1L : -1L);
+                Fix spin = i % 2 == 0 ? 1 : -1;
                 Vec2 v = rel * 3 + Vec2.MulByI(rel) * spin;
                 World.SetVelocity(in t, v);
             }
@@ -134,7 +134,7 @@ namespace Mayhem.Abilities
                 // A thing sitting exactly at the centre has no outward direction. Rotating up by
                 // i*2.4 gives each such thing its own heading instead of sending them all straight
                 // up.
-                if (away == Vec2.zero) away = World.Rotate(Vec2.up, (Fix)i * (Fix)2.4);
+                if (away == Vec2.zero) away = World.Rotate(Vec2.up, i * (Fix)2.4);
                 World.SetVelocity(in t, away * Bubble.PopSpeed.V);
             }
 
@@ -148,8 +148,8 @@ namespace Mayhem.Abilities
 
             Stats.Hit("bubble.pop");
             Fx.Sound("waterExplosion");
-            Puff.Ring((Vector2)Position, Color.white, (float)Radius * 2.6f, 0.3f);
-            Puff.Burst((Vector2)Position, new Color(0.8f, 0.95f, 1f, 0.5f), (float)Radius * 2f, 0.2f);
+            Puff.Ring(Position, Color.white, (float)Radius * 2.6f, 0.3f);
+            Puff.Burst(Position, new Color(0.8f, 0.95f, 1f, 0.5f), (float)Radius * 2f, 0.2f);
             // Source may be null, in which case only the bubble goes away.
             Source?.Popped(this);
             Despawn();

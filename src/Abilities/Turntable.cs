@@ -61,7 +61,7 @@ namespace Mayhem.Abilities
         public void Grab(AnimateVelocity platform)
         {
             grabbed = platform;
-            Puff.Ring((Vector2)Position, Tint, 4f, 0.3f);
+            Puff.Ring(Position, Tint, 4f, 0.3f);
         }
 
         protected override void Tick(Fix dt)

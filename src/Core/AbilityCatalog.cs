@@ -59,7 +59,7 @@ namespace Mayhem.Core
                     Description = attr.Description,
                     Offensive = attr.Offensive,
                     Behaviour = t,
-                    Cooldown = (Fix)(long)Math.Round(attr.Cooldown * 1000d) / (Fix)1000L,
+                    Cooldown = (Fix)(long)Math.Round(attr.Cooldown * 1000d) / 1000,
                 };
 
                 // Sorted by key, so the config keys below have one canonical order.
@@ -99,7 +99,7 @@ namespace Mayhem.Core
                 string section = "Ability: " + a.Name;
                 a.Enabled = cfg.Bind(section, "Enabled", true, a.Description).Value;
                 float cd = cfg.Bind(section, "Cooldown", (float)a.Cooldown, "Seconds between uses.").Value;
-                a.Cooldown = (Fix)(long)Math.Round(cd * 1000d) / (Fix)1000L; // rounded to milliseconds
+                a.Cooldown = (Fix)(long)Math.Round(cd * 1000d) / 1000; // rounded to milliseconds
                 foreach (var p in a.Params) p.Bind(cfg, section);
 
                 // Disabled abilities still have their config entries bound, but nothing of theirs

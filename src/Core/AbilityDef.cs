@@ -14,7 +14,7 @@ namespace Mayhem.Core
         public readonly string Description;
         public Fix V { get; private set; }
         public float F { get; private set; }
-        public int I => (int)(long)Fix.Round(V);
+        public int I => (int)Fix.Round(V);
 
         public Param(string key, float defaultValue, string description)
         {
@@ -37,7 +37,7 @@ namespace Mayhem.Core
         {
             F = value;
             // The same millisecond rounding as cooldowns: 0.12345 becomes 0.123.
-            V = (Fix)(long)Math.Round(value * 1000d) / (Fix)1000L;
+            V = (Fix)(long)Math.Round(value * 1000d) / 1000;
         }
     }
 

@@ -19,7 +19,7 @@ namespace Mayhem.Core
         /// <summary>
         /// Downward acceleration in units per second squared, applied while not landed.
         /// </summary>
-        public Fix Gravity = (Fix)45;
+        public Fix Gravity = 45;
         public bool Landed { get; private set; }
         public override bool Movable => true;
 
@@ -44,7 +44,7 @@ namespace Mayhem.Core
             {
                 // The platform is gone or something knocked it loose: it falls again.
                 if (Ground == null || Ground.IsDestroyed || !Ground.gameObject.activeInHierarchy
-                    || Vec2.SqrMagnitude(Velocity) > (Fix)4) { Landed = false; Ground = null; }
+                    || Vec2.SqrMagnitude(Velocity) > 4) { Landed = false; Ground = null; }
                 else
                 {
                     var pf = Ground.GetComponent<FixTransform>();

@@ -175,10 +175,9 @@ namespace Mayhem.Core
         {
             // A ">" pointing along +x, clipped to a box.
             float ax = x + 0.10f;
-            float ay = y;
             // s is zero on a V whose tip lies at x = 0.08 on the centre line and whose arms slope
             // back toward -x; keeping |s| under 0.09 gives the stroke.
-            float s = Mathf.Abs(ay) * 0.9f + ax * 1f - 0.18f;
+            float s = Mathf.Abs(y) * 0.9f + ax - 0.18f;
             float d = Mathf.Abs(s) - 0.09f;
             // Clipping to |x| < 0.35 and |y| < 0.42 trims the ends of the arms.
             float inBox = Mathf.Clamp01((0.42f - Mathf.Abs(y)) * Res) * Mathf.Clamp01((0.35f - Mathf.Abs(x)) * Res);

@@ -329,7 +329,7 @@ namespace Mayhem.Core
             {
                 case Kind.Player:
                     // A grounded push does not carry, so a strong push away from the ground lifts the player off it.
-                    if (t.PPhys != null && t.PPhys.IsGrounded() && Vec2.Dot(dv, CurrentNormal(t)) > (BoplFixedMath.Fix)4)
+                    if (t.PPhys != null && t.PPhys.IsGrounded() && Vec2.Dot(dv, CurrentNormal(t)) > 4)
                         Unground(t);
                     // Example with the ground normal pointing up: dv = (0, 6) has dot 6 and
                     // ungrounds, while dv = (10, 3) has dot 3 and leaves the player grounded;
@@ -431,7 +431,7 @@ namespace Mayhem.Core
             // mass gives 1000.
             return t.Col != null && t.Col.inverseMass > BoplFixedMath.Fix.Zero
                 ? BoplFixedMath.Fix.One / t.Col.inverseMass
-                : (BoplFixedMath.Fix)1000;   // unsimulated (held grenade): effectively immovable
+                : 1000;   // unsimulated (held grenade): effectively immovable
         }
 
         public static bool RoundOver { get { return GameSessionHandler.HasGameEnded(); } }
@@ -442,7 +442,7 @@ namespace Mayhem.Core
         {
             // Example: v = (3, -4) off normal (0, 1) has dot -4, so v becomes (3, -4) + 8·(0, 1) =
             // (3, 4).
-            v = v - (BoplFixedMath.Fix)2 * Vec2.Dot(v, normal) * normal;
+            v = v - 2 * Vec2.Dot(v, normal) * normal;
         }
 
         public static Vec2 Rotate(Vec2 v, BoplFixedMath.Fix radians)

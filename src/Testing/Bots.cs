@@ -29,7 +29,7 @@ namespace Mayhem.Testing
                 return;
             var all = PlayerHandler.Get().PlayerList();
             // Tick at 60 per simulated second, so 2.5 s gives tick 150.
-            int tick = (int)(long)(Updater.SimTimeSinceLevelLoaded * (Fix)60);
+            int tick = (int)(Updater.SimTimeSinceLevelLoaded * 60);
             for (int i = 0; i < all.Count; i++)
             {
                 var p = all[i];

@@ -39,7 +39,7 @@ namespace Mayhem.Testing
         {
             if (writer == null)
                 return;
-            int tick = (int)(long)(Updater.SimTimeSinceLevelLoaded * (Fix)60);
+            int tick = (int)(Updater.SimTimeSinceLevelLoaded * 60);
             writer.Write(LocalMatch.Round);
             writer.Write(' ');
             writer.Write(tick);

@@ -90,7 +90,7 @@ namespace Mayhem.Testing
             Round++;
             // Each round asks for Round*7 and LoadLevel wraps it; with 10 arenas, round 2 asks for
             // 14 and gets level 4.
-            LoadLevel((int)(Round * 7));
+            LoadLevel(Round * 7);
         }
 
         /// <summary>

@@ -165,8 +165,8 @@ namespace Mayhem.Testing
             // home1 is searched from the origin and home2 from home1, so where the rival starts
             // depends on where player 1 was placed. Every At offset in the scenarios is measured
             // from home1.
-            home1 = TestKit.FindOpenSky((Fix)9, Vec2.zero, Fix.Zero);
-            home2 = TestKit.FindOpenSky((Fix)5, home1, (Fix)14);
+            home1 = TestKit.FindOpenSky(9, Vec2.zero, Fix.Zero);
+            home2 = TestKit.FindOpenSky(5, home1, 14);
             TestKit.Hold(1, home1);
             TestKit.Hold(2, home2);
             // Gives the two holds three ticks to take effect before the body acts on player
@@ -257,7 +257,6 @@ namespace Mayhem.Testing
         /// 1 was parked.
         /// </summary>
         private static Vec2 At(Fix x, Fix y) => home1 + new Vec2(x, y);
-        private static Fix F(float f) => (Fix)f;
 
         /// <summary>
         /// Equips the ability in slot 0, aims it and leaves the button pressed. The caller must
@@ -278,7 +277,7 @@ namespace Mayhem.Testing
             // The equip result is not checked here. The arrow is spawned five units to the right,
             // flying left toward player 1, with 2 as its last argument.
             TestKit.Equip(1, 0, "Rebound");
-            BoplBody arrow = TestKit.Arrow(At(F(5f), Fix.Zero), new Vec2((Fix)(-35), Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(At(5, Fix.Zero), new Vec2(-35, Fix.Zero), 2);
             Check(arrow != null, "no arrow prefab");
             yield return 3;
             // Press and release one tick apart, as a tap, while the arrow is still closing in
@@ -289,7 +288,7 @@ namespace Mayhem.Testing
             yield return 2;
             // A velocity that was -35 in x must now be above +10, which means it reversed and kept
             // most of its speed.
-            Check(TestKit.Vel(arrow).x > (Fix)10, "arrow not reflected: v=" + V(TestKit.Vel(arrow)));
+            Check(TestKit.Vel(arrow).x > 10, "arrow not reflected: v=" + V(TestKit.Vel(arrow)));
             Check(TestKit.Owner(arrow) == 1, "arrow owner not transferred: " + TestKit.Owner(arrow));
         }
 
@@ -300,14 +299,14 @@ namespace Mayhem.Testing
             // spawned.
             yield return 2;
             // The rival fires *at the player's chest*, which is where a mitt is extended.
-            BoplBody arrow = TestKit.Arrow(At(F(7f), Fix.Zero), new Vec2((Fix)(-35), Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(At(7, Fix.Zero), new Vec2(-35, Fix.Zero), 2);
             yield return 14;
             // After 14 ticks the mitt must still be open, because the button was never released.
             Check(Entity.Count<CatchMitt>(1) == 1, "mitt closed early");
             // A null or destroyed arrow leaves the position at the origin, so the distance check
             // then measures against the origin and its message shows (0.0,0.0).
             Vec2 held = (arrow != null && !arrow.IsDestroyed) ? arrow.position : Vec2.zero;
-            Check(Vec2.Distance(held, TestKit.Pos(1)) < (Fix)3, "arrow not held near player: " + V(held));
+            Check(Vec2.Distance(held, TestKit.Pos(1)) < 3, "arrow not held near player: " + V(held));
 
             // The aim changes while the button is still held; the throw direction is read on
             // release.
@@ -315,7 +314,7 @@ namespace Mayhem.Testing
             yield return 3;
             TestKit.Button(1, 0, false);
             yield return 2;
-            Check(TestKit.Vel(arrow).y > (Fix)20, "arrow not thrown upward: v=" + V(TestKit.Vel(arrow)));
+            Check(TestKit.Vel(arrow).y > 20, "arrow not thrown upward: v=" + V(TestKit.Vel(arrow)));
             Check(TestKit.Owner(arrow) == 1, "thrown arrow not owned by catcher");
         }
 
@@ -334,7 +333,7 @@ namespace Mayhem.Testing
 
             // The arrow is placed relative to the bubble's own position rather than home1, six
             // units to its right and flying left into it.
-            BoplBody arrow = TestKit.Arrow(at + new Vec2((Fix)6, Fix.Zero), new Vec2((Fix)(-25), Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(at + new Vec2(6, Fix.Zero), new Vec2(-25, Fix.Zero), 2);
             yield return 30;
             Vec2 held = arrow.position;
             // Inside means closer to the bubble's centre than its Radius, measured 30 ticks after
@@ -352,7 +351,7 @@ namespace Mayhem.Testing
             Check(bubbles[0].IsDestroyed, "bubble did not pop on recast");
             // This checks speed in any direction, not only x, since the launch direction after the
             // pop is not fixed.
-            Check(Vec2.Magnitude(TestKit.Vel(arrow)) > (Fix)25, "arrow not fired on pop: v=" + V(TestKit.Vel(arrow)));
+            Check(Vec2.Magnitude(TestKit.Vel(arrow)) > 25, "arrow not fired on pop: v=" + V(TestKit.Vel(arrow)));
         }
 
         private static IEnumerator<int> PortalArrow()
@@ -363,7 +362,7 @@ namespace Mayhem.Testing
             yield return 1;
             TestKit.Button(1, 0, false);
             Vec2 entrance = TestKit.Pos(1);
-            TestKit.Hold(1, At(Fix.Zero, (Fix)9));     // walk away so the exit does not catch the walker
+            TestKit.Hold(1, At(Fix.Zero, 9));     // walk away so the exit does not catch the walker
             yield return 3;
             // The second tap, nine units higher, places the exit, saved as `exit`; then the caster
             // is moved away again.
@@ -371,12 +370,12 @@ namespace Mayhem.Testing
             yield return 1;
             TestKit.Button(1, 0, false);
             Vec2 exit = TestKit.Pos(1);
-            TestKit.Hold(1, At((Fix)(-12), (Fix)4));
+            TestKit.Hold(1, At(-12, 4));
             yield return 2;
             // Two portals are counted for 1, the entrance and the exit.
             Check(Entity.Count<Portal>(1) == 2, "expected 2 portals, got " + Entity.Count<Portal>(1));
 
-            BoplBody arrow = TestKit.Arrow(entrance + new Vec2((Fix)5, Fix.Zero), new Vec2((Fix)(-30), Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(entrance + new Vec2(5, Fix.Zero), new Vec2(-30, Fix.Zero), 2);
             yield return 12;
             Check(arrow != null && !arrow.IsDestroyed, "arrow vanished");
             // Passing needs only the arrow to end up nearer the exit than the entrance after 12
@@ -391,7 +390,7 @@ namespace Mayhem.Testing
             TestKit.Equip(1, 0, "Switcheroo");
             // The arrow flies left at 15 from six units to the right. Player 1 is released from
             // its hold, so the swap can move it.
-            TestKit.Arrow(At((Fix)6, Fix.Zero), new Vec2((Fix)(-15), Fix.Zero), 2);
+            TestKit.Arrow(At(6, Fix.Zero), new Vec2(-15, Fix.Zero), 2);
             TestKit.Aim(1, Vec2.right);
             TestKit.Release(1);
             TestKit.Button(1, 0, true);
@@ -400,7 +399,7 @@ namespace Mayhem.Testing
             yield return 12;
             // Passes once player 1 ends up more than two units to the right of home1, toward where
             // the arrow was.
-            Check(TestKit.Pos(1).x > home1.x + (Fix)2, "player did not swap toward arrow: " + V(TestKit.Pos(1)));
+            Check(TestKit.Pos(1).x > home1.x + 2, "player did not swap toward arrow: " + V(TestKit.Pos(1)));
         }
 
         private static IEnumerator<int> SlingshotBend()
@@ -417,16 +416,16 @@ namespace Mayhem.Testing
 
             // The arrow starts six units left and two units above the well, flying right. A
             // downward vy below -10 after 14 ticks therefore means it was pulled toward the well.
-            BoplBody arrow = TestKit.Arrow(wc + new Vec2((Fix)(-6), (Fix)2), new Vec2((Fix)25, Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(wc + new Vec2(-6, 2), new Vec2(25, Fix.Zero), 2);
             yield return 14;
-            Check(TestKit.Vel(arrow).y < (Fix)(-10), "arrow not bent toward well: v=" + V(TestKit.Vel(arrow)));
+            Check(TestKit.Vel(arrow).y < -10, "arrow not bent toward well: v=" + V(TestKit.Vel(arrow)));
         }
 
         private static IEnumerator<int> HijackSteer()
         {
             // The arrow is spawned one tick before the cast, so there is already a live arrow in
             // flight to take over.
-            BoplBody arrow = TestKit.Arrow(At((Fix)3, Fix.Zero), new Vec2((Fix)30, Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(At(3, Fix.Zero), new Vec2(30, Fix.Zero), 2);
             yield return 1;
             Cast(1, "Hijack", Vec2.up);
             yield return 1;
@@ -434,27 +433,27 @@ namespace Mayhem.Testing
             yield return 30;
             // The arrow started with zero vertical speed, so vy above 15 after 30 ticks can only
             // come from the steering.
-            Check(TestKit.Vel(arrow).y > (Fix)15, "arrow not steered up: v=" + V(TestKit.Vel(arrow)));
+            Check(TestKit.Vel(arrow).y > 15, "arrow not steered up: v=" + V(TestKit.Vel(arrow)));
             Check(TestKit.Owner(arrow) == 1, "hijacked arrow not owned");
         }
 
         private static IEnumerator<int> JetStreamPush()
         {
             // Rival beside the path of the arrow.
-            TestKit.Hold(2, At((Fix)5, (Fix)0.5f));
+            TestKit.Hold(2, At(5, (Fix)0.5f));
             Cast(1, "Jet Stream", Vec2.right);
             yield return 1;
             TestKit.Button(1, 0, false);
 
             // The arrow starts at rest just below the stream line and the rival just above it, so
             // both gains in x come only from the stream.
-            BoplBody arrow = TestKit.Arrow(At((Fix)3, (Fix)(-0.5f)), Vec2.zero, 2);
+            BoplBody arrow = TestKit.Arrow(At(3, (Fix)(-0.5f)), Vec2.zero, 2);
             // The rival is released after the cast, and its start position is read after release,
             // so the measured shift in x is the stream's push.
             TestKit.Release(2);
             Vec2 rivalBefore = TestKit.Pos(2);
             yield return 20;
-            Check(TestKit.Vel(arrow).x > (Fix)10, "arrow not pushed: v=" + V(TestKit.Vel(arrow)));
+            Check(TestKit.Vel(arrow).x > 10, "arrow not pushed: v=" + V(TestKit.Vel(arrow)));
             Check(TestKit.Pos(2).x > rivalBefore.x + Fix.One, "player not pushed: " + V(TestKit.Pos(2)) + " from " + V(rivalBefore));
         }
 
@@ -471,8 +470,8 @@ namespace Mayhem.Testing
             Vec2 tp = totems[0].Position;
 
             // A target on either side of the totem, so this also proves the sign of the force.
-            TestKit.Hold(2, tp + new Vec2((Fix)2, Fix.Zero));
-            BoplBody arrow = TestKit.Arrow(tp + new Vec2((Fix)(-4), (Fix)3), Vec2.zero, 2);
+            TestKit.Hold(2, tp + new Vec2(2, Fix.Zero));
+            BoplBody arrow = TestKit.Arrow(tp + new Vec2(-4, 3), Vec2.zero, 2);
             // Two ticks for the rival's hold to place it before both players are freed.
             yield return 2;
             TestKit.Release(2);
@@ -493,7 +492,7 @@ namespace Mayhem.Testing
             var platforms = new List<Thing>();
             // Platforms within 40 units of the origin are searched; the loop below keeps the one
             // with the highest y, and a tie keeps the earlier entry.
-            World.Query(Vec2.zero, (Fix)40, Kind.Platform, platforms);
+            World.Query(Vec2.zero, 40, Kind.Platform, platforms);
             Check(platforms.Count > 0, "level has no platforms");
             Thing top = platforms[0];
             for (int i = 1; i < platforms.Count; i++)
@@ -502,7 +501,7 @@ namespace Mayhem.Testing
             TestKit.Release(1);
             // Dropped four units above the chosen platform from rest, then given up to 120 ticks
             // to report IsGrounded.
-            World.Teleport(TestKit.P(1), top.Position + Vec2.up * (Fix)4);
+            World.Teleport(TestKit.P(1), top.Position + Vec2.up * 4);
             World.SetVelocity(TestKit.P(1), Vec2.zero);
             TestKit.Hold(2, home2);
             for (int i = 0; i < 120 && !(TestKit.P(1).PPhys != null && TestKit.P(1).PPhys.IsGrounded()); i++) yield return 1;
@@ -518,24 +517,24 @@ namespace Mayhem.Testing
 
             // The rival is held four units above the pad for two ticks, then released to fall onto
             // it.
-            TestKit.Hold(2, pads[0].Position + Vec2.up * (Fix)4);
+            TestKit.Hold(2, pads[0].Position + Vec2.up * 4);
             yield return 2;
             TestKit.Release(2);
             // Starts at -1000 so the first tick's real vy replaces it. The highest vy seen over 40
             // ticks must exceed 20.
-            Fix best = (Fix)(-1000);
+            Fix best = -1000;
             for (int i = 0; i < 40; i++)
             {
                 best = Fix.Max(best, World.GetVelocity(TestKit.P(2)).y);
                 yield return 1;
             }
-            Check(best > (Fix)20, "player 2 not bounced, max vy=" + (float)best);
+            Check(best > 20, "player 2 not bounced, max vy=" + (float)best);
         }
 
         private static IEnumerator<int> ChainDrag()
         {
             // The rival is held five units to the right as the chain's target before the cast.
-            TestKit.Hold(2, At((Fix)5, Fix.Zero));
+            TestKit.Hold(2, At(5, Fix.Zero));
             Cast(1, "Chain", Vec2.right);
             yield return 1;
             TestKit.Button(1, 0, false);
@@ -550,16 +549,16 @@ namespace Mayhem.Testing
             Vec2 owner = TestKit.Pos(1);
             // Only the rival is launched, at (60, 10). After 30 ticks the owner must have moved
             // more than two units right, and the pair must be within 1.6 times Chain.MaxLength.
-            World.SetVelocity(TestKit.P(2), new Vec2((Fix)60, (Fix)10));
+            World.SetVelocity(TestKit.P(2), new Vec2(60, 10));
             yield return 30;
-            Check(TestKit.Pos(1).x > owner.x + (Fix)2, "owner not dragged: " + V(TestKit.Pos(1)) + " from " + V(owner));
+            Check(TestKit.Pos(1).x > owner.x + 2, "owner not dragged: " + V(TestKit.Pos(1)) + " from " + V(owner));
             Check(Vec2.Distance(TestKit.Pos(1), TestKit.Pos(2)) < Chain.MaxLength.V * (Fix)1.6,
                   "chain overstretched: " + (float)Vec2.Distance(TestKit.Pos(1), TestKit.Pos(2)));
         }
 
         private static IEnumerator<int> BungeeSnap()
         {
-            TestKit.Hold(2, At((Fix)7, Fix.Zero));
+            TestKit.Hold(2, At(7, Fix.Zero));
             Cast(1, "Bungee", Vec2.right);
             yield return 1;
             TestKit.Button(1, 0, false);
@@ -567,7 +566,7 @@ namespace Mayhem.Testing
             Check(Entity.Count<BungeeCord>(1) == 1, "bungee did not attach");
 
             // Stretch it out, let go of both players, then trigger the recoil.
-            TestKit.Hold(2, At((Fix)15, Fix.Zero));
+            TestKit.Hold(2, At(15, Fix.Zero));
             yield return 3;
             TestKit.Release(1);
             TestKit.Release(2);
@@ -579,8 +578,8 @@ namespace Mayhem.Testing
             TestKit.Button(1, 0, false);
             yield return 1;
 
-            Check(World.GetVelocity(TestKit.P(1)).x > (Fix)10, "owner not snapped forward: " + V(World.GetVelocity(TestKit.P(1))));
-            Check(World.GetVelocity(TestKit.P(2)).x < (Fix)(-10), "target not snapped back: " + V(World.GetVelocity(TestKit.P(2))));
+            Check(World.GetVelocity(TestKit.P(1)).x > 10, "owner not snapped forward: " + V(World.GetVelocity(TestKit.P(1))));
+            Check(World.GetVelocity(TestKit.P(2)).x < -10, "target not snapped back: " + V(World.GetVelocity(TestKit.P(2))));
         }
 
         private static IEnumerator<int> GiftTrap()
@@ -597,7 +596,7 @@ namespace Mayhem.Testing
             // rules this test proves.
             Check(Entity.Count<GiftBox>(1) == 1 && !gifts[0].IsDestroyed, "gift triggered by its owner");
 
-            TestKit.Hold(1, At((Fix)(-10), Fix.Zero));     // owner steps away and stays away
+            TestKit.Hold(1, At(-10, Fix.Zero));     // owner steps away and stays away
             TestKit.Release(2);                            // let the rival's walk take effect
             // The rival is placed directly onto the box at rest, so the upward velocity above 25
             // after two ticks comes from the trap.
@@ -605,12 +604,12 @@ namespace Mayhem.Testing
             World.SetVelocity(TestKit.P(2), Vec2.zero);
             yield return 2;
             Check(gifts[0].IsDestroyed, "gift did not trigger");
-            Check(World.GetVelocity(TestKit.P(2)).y > (Fix)25, "rival not launched: " + V(World.GetVelocity(TestKit.P(2))));
+            Check(World.GetVelocity(TestKit.P(2)).y > 25, "rival not launched: " + V(World.GetVelocity(TestKit.P(2))));
         }
 
         private static IEnumerator<int> PotatoFlow()
         {
-            TestKit.Hold(2, At((Fix)4, Fix.Zero));
+            TestKit.Hold(2, At(4, Fix.Zero));
             Cast(1, "Hot Potato", Vec2.right);
             yield return 1;
             TestKit.Button(1, 0, false);
@@ -619,15 +618,15 @@ namespace Mayhem.Testing
             var spuds = new List<Potato>();
             Entity.Collect(spuds);
             Check(spuds.Count == 1, "no potato");
-            Check(Vec2.Distance(spuds[0].Position, TestKit.Pos(2)) < (Fix)2, "potato did not stick to rival");
+            Check(Vec2.Distance(spuds[0].Position, TestKit.Pos(2)) < 2, "potato did not stick to rival");
 
             // The rival now holds it; once they put it down on the owner it passes back.
             yield return 40;
             TestKit.Hold(1, TestKit.Pos(2));
             yield return 4;
-            TestKit.Hold(1, At((Fix)(-10), Fix.Zero));
+            TestKit.Hold(1, At(-10, Fix.Zero));
             yield return 4;
-            Check(Vec2.Distance(spuds[0].Position, TestKit.Pos(1)) < (Fix)2, "potato not passed back on touch");
+            Check(Vec2.Distance(spuds[0].Position, TestKit.Pos(1)) < 2, "potato not passed back on touch");
 
             // And the fuse still reaches zero.
             for (int guard = 0; !spuds[0].IsDestroyed && guard++ < 400; ) yield return 5;
@@ -640,7 +639,7 @@ namespace Mayhem.Testing
             // The rival taps Rebound once before moving within three units, which gives it
             // something to copy.
             TestKit.Button(2, 0, true); yield return 1; TestKit.Button(2, 0, false);
-            TestKit.Hold(2, At((Fix)3, Fix.Zero));
+            TestKit.Hold(2, At(3, Fix.Zero));
             yield return 2;
             Cast(1, "Mimic", Vec2.right);
             yield return 1;
@@ -660,7 +659,7 @@ namespace Mayhem.Testing
         private static IEnumerator<int> MimicOfMimic()
         {
             Check(TestKit.Equip(2, 0, "Mimic"), "equip");
-            TestKit.Hold(2, At((Fix)3, Fix.Zero));
+            TestKit.Hold(2, At(3, Fix.Zero));
             // The rival taps Mimic and then equips it again, so Mimic is in slot 0 when player 1
             // copies.
             TestKit.Button(2, 0, true); yield return 1; TestKit.Button(2, 0, false);   // rival primes
@@ -683,18 +682,18 @@ namespace Mayhem.Testing
             // a recorded path to replay.
             for (int i = 0; i <= 60; i++)
             {
-                TestKit.Hold(1, At((Fix)i / (Fix)5, Fix.Zero));
+                TestKit.Hold(1, At((Fix)i / 5, Fix.Zero));
                 yield return 1;
             }
             // The rival stands where the player stood, then the ghost walks the cast path.
-            TestKit.Hold(2, At((Fix)6, Fix.Zero));
+            TestKit.Hold(2, At(6, Fix.Zero));
             TestKit.Aim(1, Vec2.right);
             TestKit.Button(1, 0, true); yield return 1; TestKit.Button(1, 0, false);
             // The rival is released and held again at once at the same spot, so it stays on the
             // path after the cast.
             TestKit.Release(2);
-            TestKit.Hold(2, At((Fix)6, Fix.Zero));
-            TestKit.Hold(1, At(Fix.Zero, (Fix)10));    // caster away so it is the ghost being asserted against
+            TestKit.Hold(2, At(6, Fix.Zero));
+            TestKit.Hold(1, At(Fix.Zero, 10));    // caster away so it is the ghost being asserted against
             // Waits up to 170 ticks or until player 1 has no ghost left. Success is read from the
             // Stats entry the ghost's hit records, not from any position.
             for (int i = 0; i < 170 && Entity.Count<EchoGhost>(1) > 0; i++) yield return 1;
@@ -715,7 +714,7 @@ namespace Mayhem.Testing
             // to six.
             for (int i = 0; i < 6 && !pinatas[0].IsDestroyed; i++)
             {
-                TestKit.Arrow(at + new Vec2((Fix)4, Fix.Zero), new Vec2((Fix)(-30), Fix.Zero), 2);
+                TestKit.Arrow(at + new Vec2(4, Fix.Zero), new Vec2(-30, Fix.Zero), 2);
                 yield return 12;
             }
             Check(pinatas[0].IsDestroyed, "pinata did not burst after repeated hits");
@@ -732,9 +731,9 @@ namespace Mayhem.Testing
             TestKit.ReleaseAll();
             // This local shadows the static `wait`. It converts the warning time in seconds to
             // ticks plus three; for example, a 1.5-second warning gives 93 ticks.
-            int wait = (int)(Shuffle.Warning.V * (Fix)60) + 3;
+            int wait = (int)(Shuffle.Warning.V * 60) + 3;
             yield return wait;
-            Check(Fix.Abs(TestKit.Pos(1).x - wasR.x) < (Fix)3 && Fix.Abs(TestKit.Pos(2).x - was.x) < (Fix)3,
+            Check(Fix.Abs(TestKit.Pos(1).x - wasR.x) < 3 && Fix.Abs(TestKit.Pos(2).x - was.x) < 3,
                   "players not swapped: " + V(TestKit.Pos(1)) + " " + V(TestKit.Pos(2)) + " expected near " + V(wasR) + " " + V(was));
         }
 
@@ -747,10 +746,10 @@ namespace Mayhem.Testing
             TestKit.Release(1);
             // A push of 60 in x on a freed player, followed two ticks later by a check that the
             // external velocity stayed below 35.
-            World.Nudge(TestKit.P(1), new Vec2((Fix)60, Fix.Zero));
+            World.Nudge(TestKit.P(1), new Vec2(60, Fix.Zero));
             // The slam fires on landing.
             yield return 2;
-            Check(TestKit.P(1).PBody.externalVelocity.x < (Fix)35, "knockback not resisted: " + V(TestKit.P(1).PBody.externalVelocity));
+            Check(TestKit.P(1).PBody.externalVelocity.x < 35, "knockback not resisted: " + V(TestKit.P(1).PBody.externalVelocity));
 
             // Stats are cleared after the knockback, so the "anvil.slam" entry must come from the
             // landing that follows.
@@ -767,7 +766,7 @@ namespace Mayhem.Testing
         {
             // The rival is held slightly above ground level, three units right, in the bomb's
             // path.
-            TestKit.Hold(2, At((Fix)3, (Fix)0.5f));
+            TestKit.Hold(2, At(3, (Fix)0.5f));
             Cast(1, "Flip Bomb", Vec2.right);
             yield return 1;
             TestKit.Button(1, 0, false);
@@ -800,7 +799,7 @@ namespace Mayhem.Testing
             TestKit.Move(1, Vec2.zero);
             // The pad's position is still read through the kept reference after the button is
             // released.
-            Check(drivers[0].Position.x > start.x + (Fix)2, "pad not steered: " + V(drivers[0].Position) + " from " + V(start));
+            Check(drivers[0].Position.x > start.x + 2, "pad not steered: " + V(drivers[0].Position) + " from " + V(start));
         }
 
         private static IEnumerator<int> TurntableRestore()
@@ -810,7 +809,7 @@ namespace Mayhem.Testing
             // Sixty ticks free before anything is measured.
             yield return 60;
             var near = new List<Thing>();
-            World.Query(TestKit.Pos(1), (Fix)12, Kind.Platform, near);
+            World.Query(TestKit.Pos(1), 12, Kind.Platform, near);
             Check(near.Count > 0, "no platform near player");
             // The first platform returned within 12 units is used, and its AnimateVelocity home
             // rotation and home position are the values compared before and after.
@@ -830,7 +829,7 @@ namespace Mayhem.Testing
             Check(anim.homeRotation != r0 || anim.HomePosition != h0, "nearest platform not turned");
             // Converts the duration in seconds to ticks plus five; for example, a 3-second
             // duration waits 185 ticks. Both values must then be back within 0.01.
-            int wait = (int)(Turntable.Duration.V * (Fix)60) + 5;
+            int wait = (int)(Turntable.Duration.V * 60) + 5;
             yield return wait;
             Check(Fix.Abs(anim.homeRotation - r0) < (Fix)0.01 && Vec2.Distance(anim.HomePosition, h0) < (Fix)0.01,
                   "platform not restored");
@@ -841,7 +840,7 @@ namespace Mayhem.Testing
             TestKit.Equip(1, 0, "Piggy Bank");
             TestKit.Release(1);
             // Player 1 is freed and sent right at 30, so there is momentum to store.
-            World.SetVelocity(TestKit.P(1), new Vec2((Fix)30, Fix.Zero));
+            World.SetVelocity(TestKit.P(1), new Vec2(30, Fix.Zero));
             yield return 1;
             TestKit.Button(1, 0, true);
             yield return 1;
@@ -849,7 +848,7 @@ namespace Mayhem.Testing
             yield return 3;
             // Three ticks after banking, the speed must be under 8, which shows the momentum was
             // taken away.
-            Check(Vec2.Magnitude(World.GetVelocity(TestKit.P(1))) < (Fix)8, "not stopped after banking: " + V(World.GetVelocity(TestKit.P(1))));
+            Check(Vec2.Magnitude(World.GetVelocity(TestKit.P(1))) < 8, "not stopped after banking: " + V(World.GetVelocity(TestKit.P(1))));
             TestKit.Aim(1, Vec2.up);
             // Aiming up before the second tap makes the release direction vertical, checked as vy
             // above 20.
@@ -858,7 +857,7 @@ namespace Mayhem.Testing
             yield return 1;
             TestKit.Button(1, 0, false);
             yield return 1;
-            Check(World.GetVelocity(TestKit.P(1)).y > (Fix)20, "stored momentum not released upward: " + V(World.GetVelocity(TestKit.P(1))));
+            Check(World.GetVelocity(TestKit.P(1)).y > 20, "stored momentum not released upward: " + V(World.GetVelocity(TestKit.P(1))));
         }
 
         private static IEnumerator<int> TractorPull()
@@ -867,7 +866,7 @@ namespace Mayhem.Testing
             yield return 2;
             // Aim straight at a real, distant, movable platform instead of assuming what sits nearby.
             var far = new List<Thing>();
-            World.Query(TestKit.Pos(1), (Fix)25, Kind.Platform, far);
+            World.Query(TestKit.Pos(1), 25, Kind.Platform, far);
             Thing near = default;
             bool found = false;
             // Takes the first platform within 25 units that has a movable AnimateVelocity home and
@@ -877,12 +876,10 @@ namespace Mayhem.Testing
             {
                 var ad = far[i].Ft.GetComponent<AnimateVelocity>();
                 if (ad == null || !ad.HomeIsMovable) continue;
-                if (Vec2.Distance(far[i].Position, TestKit.Pos(1)) <= (Fix)7) continue;
+                if (Vec2.Distance(far[i].Position, TestKit.Pos(1)) <= 7) continue;
                 near = far[i]; found = true; break;
             }
             Check(found, "no distant movable platform to pull");
-            AnimateVelocity anim = near.Ft.GetComponent<AnimateVelocity>();
-            Vec2 original = anim.HomePosition;
 
             TestKit.Equip(1, 0, "Tractor");
             TestKit.Aim(1, Vec2.NormalizedSafe(near.Position - TestKit.Pos(1)));
@@ -892,7 +889,7 @@ namespace Mayhem.Testing
             yield return 1;
             TestKit.Button(1, 0, false);
             // A stale aim of (0,0) would lock nothing - skip rather than mis-measure in that case.
-            if (Entity.Count<TractorBeam>(1) == 0) { Check(true, ""); yield break; }
+            if (Entity.Count<TractorBeam>(1) == 0) yield break;
             var beams = new List<TractorBeam>();
             Entity.Collect(beams);
             // Measurements use the platform the beam actually grabbed, which need not be the one
@@ -911,7 +908,7 @@ namespace Mayhem.Testing
         private static IEnumerator<int> SimultaneousSwap()
         {
             // Eight units apart, each aimed at the other, both freed.
-            TestKit.Hold(2, At((Fix)8, Fix.Zero));
+            TestKit.Hold(2, At(8, Fix.Zero));
             TestKit.Equip(1, 0, "Switcheroo");
             TestKit.Equip(2, 0, "Switcheroo");
             TestKit.Aim(1, Vec2.right);
@@ -933,7 +930,7 @@ namespace Mayhem.Testing
             Cast(1, "Mitt", Vec2.right);
             yield return 2;
             // Spawned six units right, into the mitt that has been open for two ticks.
-            BoplBody arrow = TestKit.Arrow(At((Fix)6, Fix.Zero), new Vec2((Fix)(-35), Fix.Zero), 2);
+            BoplBody arrow = TestKit.Arrow(At(6, Fix.Zero), new Vec2(-35, Fix.Zero), 2);
             yield return 12;
             Check(Entity.Count<CatchMitt>(1) == 1, "mitt not open");
             // The caught arrow is removed through Updater.DestroyFix while the mitt is still held
@@ -948,7 +945,7 @@ namespace Mayhem.Testing
 
         private static IEnumerator<int> OwnerDiesMidChain()
         {
-            TestKit.Hold(2, At((Fix)5, Fix.Zero));
+            TestKit.Hold(2, At(5, Fix.Zero));
             Cast(1, "Chain", Vec2.right);
             yield return 1;
             TestKit.Button(1, 0, false);

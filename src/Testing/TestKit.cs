@@ -265,7 +265,7 @@ namespace Mayhem.Testing
                     if (buf.Count == 0 && !MC.World.InsideGround(p)) return p;
                 }
             // If no point qualifies, (0, 12) is returned without being checked.
-            return new Vec2((Fix)0, (Fix)12);
+            return new Vec2(0, 12);
         }
 
         /// <summary>

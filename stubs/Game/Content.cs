@@ -39,7 +39,7 @@ public static class GameContent
         var explosion = new GameObject("Explosion");
         explosion.AddComponent<FixTransform>();
         explosion.layer = LayerMask.NameToLayer("Explosion");
-        explosion.AddComponent<DPhysicsCircle>().radius = (Fix)2;
+        explosion.AddComponent<DPhysicsCircle>().radius = 2;
         new GameObject("GrenadeExplode").AddComponent<GrenadeExplode>().explosion = explosion.AddComponent<Explosion>();
         var arrow = new GameObject("Arrow") { layer = LayerMask.NameToLayer("Projectile") };
         arrow.AddComponent<FixTransform>();
@@ -93,9 +93,9 @@ public static class GameContent
         new GameObject("AudioManager").AddComponent<AudioManager>();
         new GameObject("GameSessionHandler").AddComponent<GameSessionHandler>();
         Fix shift = (Fix)level - (Fix)(ArenaCount / 2);
-        Place(new Vec2(Fix.Zero, (Fix)(-6)), (Fix)14, Fix.One);
-        Place(new Vec2((Fix)(-7) + shift, (Fix)2), (Fix)3, Fix.One / (Fix)2L);
-        Place(new Vec2((Fix)7 + shift, (Fix)3), (Fix)3, Fix.One / (Fix)2L);
+        Place(new Vec2(Fix.Zero, -6), 14, Fix.One);
+        Place(new Vec2(-7 + shift, 2), 3, Fix.One / 2);
+        Place(new Vec2(7 + shift, 3), 3, Fix.One / 2);
     }
 
     /// <summary>A slime for each player, spread over the ground, with the player's abilities in its
@@ -108,7 +108,7 @@ public static class GameContent
             var p = players[n];
             var go = new GameObject("Slime " + p.Id) { layer = LayerMask.NameToLayer("Player") };
             var ft = go.AddComponent<FixTransform>();
-            ft.position = p.Position = new Vec2((Fix)(6 * n - 3 * (players.Count - 1)), (Fix)(-4));
+            ft.position = p.Position = new Vec2((Fix)(6 * n - 3 * (players.Count - 1)), -4);
             go.AddComponent<DPhysicsCircle>();
             var slime = go.AddComponent<SlimeController>();
             slime.playerNumber = p.Id;
@@ -139,7 +139,7 @@ public static class GameContent
     {
         var plat = Platform();
         plat.GetComponent<FixTransform>().position = position;
-        plat.GetComponent<ResizablePlatform>().ResizePlatform(halfHeight, halfWidth, Fix.One / (Fix)4L, true);
+        plat.GetComponent<ResizablePlatform>().ResizePlatform(halfHeight, halfWidth, Fix.One / 4, true);
         plat.GetComponent<AnimateVelocity>().Initialize(position, Fix.Zero);
     }
 }

@@ -59,14 +59,14 @@ public abstract class DPhysicsShape : MonoUpdatable, IPhysicsCollider
 
 public class DPhysicsCircle : DPhysicsShape
 {
-    public Fix radius = Fix.One / (Fix)2L;
+    public Fix radius = Fix.One / 2;
     protected override bool IsBox => false;
     public override Fix Distance(Vec2 p) => Vec2.Distance(p, GetComponent<FixTransform>().position) - radius * Scale;
 }
 
 public class DPhysicsRoundedRect : DPhysicsShape
 {
-    public Fix halfWidth = Fix.One, halfHeight = Fix.One / (Fix)2L, bevel = Fix.One / (Fix)4L;
+    public Fix halfWidth = Fix.One, halfHeight = Fix.One / 2, bevel = Fix.One / 4;
     protected override bool IsBox => true;
     public void ManualInit() => initialised = true;
 
@@ -106,7 +106,7 @@ public class DetPhysics
     public static DetPhysics Get() => instance;
 
     public readonly PhysicsBodyList boxes = new PhysicsBodyList(), circles = new PhysicsBodyList();
-    public Fix gravityAccel = (Fix)(-30L);
+    public Fix gravityAccel = -30;
     readonly List<DPhysicsShape> shapes = new List<DPhysicsShape>();
 
     internal void Add(DPhysicsShape s, bool box)
@@ -150,7 +150,7 @@ public class DetPhysics
     /// <summary>Marches along the ray by the nearest distance until it touches a shape on the masked layers.</summary>
     public RaycastInformation RaycastToClosest(Vec2 from, Vec2 dir, Fix distance, LayerMask mask)
     {
-        Fix t = Fix.Zero, eps = Fix.One / (Fix)256L;
+        Fix t = Fix.Zero, eps = Fix.One / 256;
         var live = Live(mask);
         for (int i = 0; i < 128 && t <= distance; i++)
         {
@@ -218,7 +218,7 @@ public class AnimateVelocity : MonoUpdatable
     public Vec2 HomePosition;
     public Fix homeRotation;
     public bool HomeIsMovable = true;
-    public Fix springStrength = (Fix)4L;
+    public Fix springStrength = 4;
     bool suddenDeath;
 
     protected virtual void Awake() => Updater.RegisterUpdatable(this);
@@ -253,7 +253,7 @@ public class Explosion : MonoUpdatable
         for (int i = 0; i < n; i++) hits[i].fixTrans.GetComponent<PlayerCollision>()?.killPlayer(PlayerOwnerId, true, true);
     }
 
-    public override void UpdateSim(Fix dt) { if ((age += dt) > Fix.One / (Fix)4L) Updater.DestroyFix(gameObject); }
+    public override void UpdateSim(Fix dt) { if ((age += dt) > Fix.One / 4) Updater.DestroyFix(gameObject); }
 }
 
 public class Projectile : MonoUpdatable, IPlayerIdHolder
@@ -281,7 +281,7 @@ public class PlayerBody : MonoUpdatable
 public class PlayerPhysics : MonoUpdatable
 {
     /// <summary>Downward speed gained per airborne tick.</summary>
-    public Fix gravity_accel = Fix.One / (Fix)2L, gravity_modifier = Fix.One;
+    public Fix gravity_accel = Fix.One / 2, gravity_modifier = Fix.One;
     StickyRoundedRectangle ground;
 
     protected virtual void Awake() => Updater.RegisterUpdatable(this);
@@ -299,7 +299,7 @@ public class PlayerPhysics : MonoUpdatable
         if (IsGrounded())
         {
             // Walking with the direction keys; a jump, or walking off the edge, leaves the ground.
-            if (player != null) body.selfImposedVelocity = new Vec2(player.InputVector().x * (Fix)10, player.JumpIsDown() ? (Fix)18 : Fix.Zero);
+            if (player != null) body.selfImposedVelocity = new Vec2(player.InputVector().x * 10, player.JumpIsDown() ? 18 : Fix.Zero);
             if (player != null && player.JumpIsDown() || ground.rr.Distance(body.position) > (Fix)0.2) ground = null;
         }
         if (!IsGrounded()) body.selfImposedVelocity = body.selfImposedVelocity + Vec2.down * gravity_accel * gravity_modifier;

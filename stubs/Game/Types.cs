@@ -21,7 +21,7 @@ public abstract class MonoUpdatable : MonoBehaviour
 /// <summary>Runs the deterministic simulation: registered updatables, seeded random numbers and level time.</summary>
 public class Updater : MonoBehaviour
 {
-    public static readonly Fix SimDeltaTime = Fix.One / (Fix)60L;
+    public static readonly Fix SimDeltaTime = Fix.One / 60;
     static readonly List<MonoUpdatable> updatables = new List<MonoUpdatable>();
     static uint randomState = 1;
     static int prefabDepth;
@@ -142,7 +142,7 @@ public class FixTransform : MonoUpdatable
 
 public class AbilityMonoBehaviour : MonoUpdatable
 {
-    protected Fix cooldown = (Fix)2L;
+    protected Fix cooldown = 2;
     public Fix GetCooldown() => cooldown;
 }
 
@@ -282,7 +282,7 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
         var pos = body != null ? body.position : player.Position;
         player.Position = pos;
         // Leaving the arena kills.
-        if (pos.y < (Fix)(-20) || pos.y > (Fix)60 || Fix.Abs(pos.x) > (Fix)40)
+        if (pos.y < -20 || pos.y > 60 || Fix.Abs(pos.x) > 40)
         {
             GetPlayerCollision()?.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true);
             if (IsDestroyed) return;

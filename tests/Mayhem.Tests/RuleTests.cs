@@ -23,7 +23,7 @@ namespace Mayhem.Tests
         public void AMissedCastCostsOnlyTheFailedCastDelayAndIsTrackedUntilTheLevelResets()
         {
             var slime = Game.HumanMatch("Trampoline");
-            World.Teleport(TestKit.P(1), TestKit.FindOpenSky((Fix)9, Vec2.zero, Fix.Zero));
+            World.Teleport(TestKit.P(1), TestKit.FindOpenSky(9, Vec2.zero, Fix.Zero));
             Game.Press(1, true);
             Game.Frames(1);
             Assert.Equal(0, Entity.Count<SpringPad>(1));
@@ -108,8 +108,8 @@ namespace Mayhem.Tests
         public void EntitiesExpireAfterTheirLifetimeAndCapRemovesTheOldestFirst()
         {
             Game.Run("local 1 0 Random Random");
-            var lasting = Entity.Spawn<SpringPad>(new Vec2((Fix)40, (Fix)40), 1, Color.white);
-            var brief = Entity.Spawn<SpringPad>(new Vec2((Fix)40, (Fix)40), 1, Color.white);
+            var lasting = Entity.Spawn<SpringPad>(new Vec2(40, 40), 1, Color.white);
+            var brief = Entity.Spawn<SpringPad>(new Vec2(40, 40), 1, Color.white);
             brief.Lifetime = (Fix)0.5;
             Game.Frames(20);
             Assert.False(brief.IsDestroyed);
@@ -145,16 +145,16 @@ namespace Mayhem.Tests
             Entity.Spawn<SpringPad>(at, 2, Color.white);
             var found = new List<Thing>();
 
-            World.Query(at, (Fix)3, Kind.Player, found);
+            World.Query(at, 3, Kind.Player, found);
             Assert.Contains(found, t => t.Kind == Kind.Player && t.PlayerId == 1);
             Assert.All(found, t => Assert.Equal(Kind.Player, t.Kind));
-            World.Query(at, (Fix)3, Kind.ModEntity, found);
+            World.Query(at, 3, Kind.ModEntity, found);
             Assert.Same(near, found.Single().Mod);
             TestKit.ClearEntities();
-            World.Query(at, (Fix)3, Kind.Platform, found);
+            World.Query(at, 3, Kind.Platform, found);
             Assert.NotEmpty(found);
             Assert.All(found, t => Assert.Equal(Kind.Platform, t.Kind));
-            World.Query(at, (Fix)3, Kind.Boulder, found);
+            World.Query(at, 3, Kind.Boulder, found);
             Assert.Empty(found);
 
             World.Players(found);
@@ -208,8 +208,8 @@ namespace Mayhem.Tests
             File.WriteAllText(file, "[Ability: Trampoline]\nEnabled = false\nCooldown = 2.3456\nReach = 0.12345\n");
             AbilityCatalog.BindConfig(new ConfigFile(file));
             Assert.False(trampoline.Enabled);
-            Assert.Equal((Fix)2346 / (Fix)1000, trampoline.Cooldown);
-            Assert.Equal((Fix)123 / (Fix)1000, reach.V);
+            Assert.Equal((Fix)2346 / 1000, trampoline.Cooldown);
+            Assert.Equal((Fix)123 / 1000, reach.V);
             Assert.Equal(8f, duration.F);
             Assert.True(AbilityCatalog.ById("turntable").Enabled);
 
