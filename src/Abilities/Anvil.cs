@@ -15,7 +15,7 @@ namespace Mayhem.Abilities
     {
         internal static readonly Param Duration = new Param("Duration", 3f, "Seconds you stay heavy.");
         internal static readonly Param FallBoost = new Param("FallBoost", 2.2f, "Extra gravity multiplier while heavy.");
-        internal static readonly Param Resist = new Param("KnockbackKept", 0.35f, "Fraction of outside knockback you still feel.");
+        internal static readonly Param KnockbackKept = new Param("KnockbackKept", 0.35f, "Fraction of outside knockback you still feel.");
         internal static readonly Param SlamRadius = new Param("SlamRadius", 5f, "Shockwave radius.");
         internal static readonly Param SlamForce = new Param("SlamForce", 30f, "Shockwave launch speed.");
 
@@ -67,13 +67,13 @@ namespace Mayhem.Abilities
             // 0.95 factor lets earlier knockback decay without counting as new.
             var delta = external - lastExternal * (BoplFixedMath.Fix)0.95;
             if (Vec2.SqrMagnitude(delta) > BoplFixedMath.Fix.One)
-                body.externalVelocity = external - delta * (BoplFixedMath.Fix.One - Anvil.Resist.V);
+                body.externalVelocity = external - delta * (BoplFixedMath.Fix.One - Anvil.KnockbackKept.V);
             lastExternal = body.externalVelocity;
 
             bool grounded = me.PPhys != null && me.PPhys.IsGrounded();
             if (!grounded && me.PPhys != null)
             {
-                // Extra gravity on the planner path.
+                // Extra gravity while airborne.
                 var extra = me.PPhys.gravity_accel * me.PPhys.gravity_modifier * (Anvil.FallBoost.V - BoplFixedMath.Fix.One);
                 // With FallBoost 2.2, 1.2 times the player's scaled gravity is added downward on
                 // each airborne tick.

@@ -96,10 +96,10 @@ namespace Mayhem.Abilities
 
         protected override void Tick(Fix dt)
         {
-            Thing self;
+            Thing owner;
             // If the owner can't be found, there is nothing to tie the near end to, so the hook
             // despawns.
-            if (!World.FindPlayer(OwnerId, Position, out self)) { Despawn(); return; }
+            if (!World.FindPlayer(OwnerId, Position, out owner)) { Despawn(); return; }
 
             // Check the path before moving, so the hook catches ground it would
             // pass through this tick.
@@ -114,7 +114,7 @@ namespace Mayhem.Abilities
                 // and the hook keeps moving.
                 if (ray.pp.fixTrans != null)
                 {
-                    Make(in self, TetherEnd.ForAnchor(ray.pp.fixTrans, ray.nearPos));
+                    Make(in owner, TetherEnd.ForAnchor(ray.pp.fixTrans, ray.nearPos));
                     return;
                 }
             }
@@ -132,7 +132,7 @@ namespace Mayhem.Abilities
 
                 // The first qualifying thing in query order is hooked, and teammates count as
                 // well. Only the owner is skipped.
-                Make(in self, TetherEnd.ForThing(in t));
+                Make(in owner, TetherEnd.ForThing(in t));
                 return;
             }
         }
@@ -237,11 +237,11 @@ namespace Mayhem.Abilities
             if (snap && a.Resolve(Position) && b.Resolve(Position))
             {
                 // The further it stretched before the release, the harder it kicks.
-                Vec2 overStretch = b.Position - a.Position;
-                Fix len = Vec2.Magnitude(overStretch);
+                Vec2 span = b.Position - a.Position;
+                Fix len = Vec2.Magnitude(span);
                 if (len > Fix.Zero)
                 {
-                    Vec2 apart = overStretch / len;
+                    Vec2 apart = span / len;
                     // The kick is measured from half the rest length and capped at MaxSnap. Rest 6
                     // and length 10 give (10-3)*4.5 = 31.5, while a length at or below half of
                     // rest gives no kick at all.

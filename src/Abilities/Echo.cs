@@ -40,7 +40,7 @@ namespace Mayhem.Abilities
 
             // Seconds is turned into ticks at 60 per second and clamped between 30 and 239, so the
             // default 2.5 gives 150.
-            int ticks = Mathf.Clamp((int)(Seconds.V * 60), 30, 239);
+            int ticks = Mathf.Clamp((int)(Seconds.V * 60), 30, PositionHistory.Capacity - 1);
 
             // History may be shorter than asked for - a fresh round, or a
             // just-revived player whose history has cleared. Use what there is.

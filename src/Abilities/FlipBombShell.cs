@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace Mayhem.Abilities
 {
-    /// A thrown vial that opens a Flip Portal where it lands or when it touches a player.
+    /// A thrown vial that opens a flip zone where it lands or when it touches a player.
     public sealed class FlipBombShell : Ballistic
     {
         /// <summary>
@@ -24,8 +24,8 @@ namespace Mayhem.Abilities
 
         protected override void OnSpawned()
         {
-            var vial = Fx.Add(gameObject, Fx.Disc, new Color(0.55f, 0.35f, 0.9f), 0.9f, layer: "effect", order: 12, tag: "fx");
-            var arrow = Fx.Add(vial.gameObject, Fx.Chevron, Color.white, 0.8f, layer: "effect", order: 13, tag: "fx");
+            var vial = Fx.Add(gameObject, Fx.Disc, new Color(0.55f, 0.35f, 0.9f), 0.9f, layer: "effect", order: 12, name: "fx");
+            var arrow = Fx.Add(vial.gameObject, Fx.Chevron, Color.white, 0.8f, layer: "effect", order: 13, name: "fx");
             arrow.transform.localRotation = Quaternion.Euler(0, 0, 90f); // up
             vial.gameObject.AddComponent<Spin>().DegreesPerSecond = 300f;
         }
@@ -35,7 +35,7 @@ namespace Mayhem.Abilities
             if (!land)
             {
                 World.Query(Position, Radius, Kind.Player, things);
-                // Touching any rival opens the portal at once; the thrower's own body counts only
+                // Touching any rival opens the zone at once; the thrower's own body counts only
                 // after 0.4 seconds, so the shell does not go off as it leaves their hand.
                 for (int i = 0; i < things.Count; i++)
                     if (things[i].PlayerId != OwnerId || Age > (Fix)0.4) { land = true; break; }
@@ -43,12 +43,12 @@ namespace Mayhem.Abilities
             if (land) Open();
         }
         /// <summary>
-        /// Running out of lifetime mid-air still opens the portal.
+        /// Running out of lifetime mid-air still opens the zone.
         /// </summary>
         protected override void Expire() => Open();
         private void Open()
         {
-            // The portal takes the shell's owner and tint, and the shell removes itself straight
+            // The zone takes the shell's owner and tint, and the shell removes itself straight
             // after.
             var z = Entity.Spawn<FlipZone>(Position, OwnerId, Tint);
             z.Lifetime = FlipBomb.Duration.V;
@@ -57,7 +57,7 @@ namespace Mayhem.Abilities
         }
     }
 
-    /// A portal that reverses gravity for airborne players and for loose objects inside it.
+    /// A zone that reverses gravity for airborne players and for loose objects inside it.
     public sealed class FlipZone : Entity
     {
         private static readonly List<Thing> things = new List<Thing>(64);
@@ -66,14 +66,14 @@ namespace Mayhem.Abilities
         protected override void OnSpawned()
         {
             float diameter = (float)FlipBomb.RadiusP.V * 2f;
-            Fx.Add(gameObject, Fx.SoftDisc, new Color(0.55f, 0.35f, 0.9f, 0.22f), diameter, layer: "Default", order: -5, tag: "fx");
-            var ring = Fx.Add(gameObject, Fx.DashedRing, new Color(0.7f, 0.5f, 1f, 0.6f), diameter, layer: "Default", order: -4, tag: "fx");
+            Fx.Add(gameObject, Fx.SoftDisc, new Color(0.55f, 0.35f, 0.9f, 0.22f), diameter, layer: "Default", order: -5, name: "fx");
+            var ring = Fx.Add(gameObject, Fx.DashedRing, new Color(0.7f, 0.5f, 1f, 0.6f), diameter, layer: "Default", order: -4, name: "fx");
             ring.gameObject.AddComponent<Spin>().DegreesPerSecond = 20f;
 
             // Upward chevrons, gently rising and looping.
             for (int i = 0; i < 4; i++)
             {
-                var c = Fx.Add(gameObject, Fx.Chevron, new Color(1f, 1f, 1f, 0.5f), 0.9f, layer: "Default", order: -3, tag: "up");
+                var c = Fx.Add(gameObject, Fx.Chevron, new Color(1f, 1f, 1f, 0.5f), 0.9f, layer: "Default", order: -3, name: "up");
                 c.transform.localRotation = Quaternion.Euler(0, 0, 90f); // points up
                 // The offsets i - 1.5 give -1.5, -0.5, 0.5 and 1.5 times 0.18 of the diameter, so
                 // the four chevrons are spread evenly about the centre.
@@ -106,7 +106,7 @@ namespace Mayhem.Abilities
                         break;
 
                     // FlipBombShell instances are skipped, so shells still in flight are not
-                    // lifted by an existing portal.
+                    // lifted by an existing zone.
                     case Kind.ModEntity:
                         // Movable mod projectiles are lifted too, except flip bombs themselves.
                         if (t.Mod is Ballistic b && b.Movable && !(t.Mod is FlipBombShell))

@@ -57,11 +57,11 @@ namespace Mayhem.Abilities
 
         public void SetBait(Sprite s)
         {
-            var glow = Fx.Add(gameObject, Fx.SoftDisc, new Color(1f, 1f, 1f, 0.55f), 2.2f, layer: "effect", order: 3, tag: "fx");
-            Fx.Add(glow.gameObject, Fx.RingOf(0.05f), new Color(1f, 1f, 1f, 0.9f), 0.85f, layer: "effect", order: 4, tag: "fx");
+            var glow = Fx.Add(gameObject, Fx.SoftDisc, new Color(1f, 1f, 1f, 0.55f), 2.2f, layer: "effect", order: 3, name: "fx");
+            Fx.Add(glow.gameObject, Fx.RingOf(0.05f), new Color(1f, 1f, 1f, 0.9f), 0.85f, layer: "effect", order: 4, name: "fx");
             if (s != null)
             {
-                icon = Fx.Add(gameObject, s, Color.white, 0.55f, layer: "effect", order: 5, tag: "bait");
+                icon = Fx.Add(gameObject, s, Color.white, 0.55f, layer: "effect", order: 5, name: "bait");
                 icon.gameObject.AddComponent<Bob>();
             }
             glow.gameObject.AddComponent<Pulse>().Amount = 0.05f;

@@ -63,7 +63,7 @@ namespace Mayhem.Abilities
         protected override void OnSpawned()
         {
             line = Fx.Line(gameObject, Tint.WithAlpha(0.5f), 0.08f, layer: "effect", order: 9);
-            reticle = Fx.Add(gameObject, Fx.DashedRing, Tint, 1.8f, layer: "effect", order: 10, tag: "fx");
+            reticle = Fx.Add(gameObject, Fx.DashedRing, Tint, 1.8f, layer: "effect", order: 10, name: "fx");
             reticle.gameObject.AddComponent<Spin>().DegreesPerSecond = 240f;
         }
 

@@ -55,16 +55,16 @@ namespace Mayhem.Abilities
         protected override void OnSpawned()
         {
             body = Fx.Add(gameObject, Fx.Disc, new Color(0.62f, 0.42f, 0.25f), 1.1f,
-                layer: "Player", order: 25, tag: "potato");
+                layer: "Player", order: 25, name: "potato");
             var stem = Fx.Add(body.gameObject, Fx.Disc, new Color(0.5f, 0.32f, 0.18f), 0.25f,
-                layer: "Player", order: 26, tag: "fx");
+                layer: "Player", order: 26, name: "fx");
             stem.transform.localPosition = new Vector3(0.18f, 0.12f, 0);
             var fuse = Fx.Add(body.gameObject, Fx.Star, new Color(1f, 0.7f, 0.2f), 0.45f,
-                layer: "Player", order: 27, tag: "spark");
+                layer: "Player", order: 27, name: "spark");
             fuse.transform.localPosition = new Vector3(0, 0.55f, 0);
             fuse.gameObject.AddComponent<Spin>().DegreesPerSecond = 400f;
             timerRing = Fx.Add(gameObject, Fx.RingOf(0.08f), Tint, 1.9f,
-                layer: "Player", order: 24, tag: "timer");
+                layer: "Player", order: 24, name: "timer");
         }
 
         private void Update()
@@ -84,11 +84,11 @@ namespace Mayhem.Abilities
             if (holder >= 0)
             {
                 // If the holder can't be found, the potato drops loose with a small upward pop.
-                if (!World.FindPlayer(holder, Position, out var hp)) { holder = -1; Velocity = Vec2.up * 6; return; }
-                Position = hp.Position + Vec2.up * (Fix)1.1;
+                if (!World.FindPlayer(holder, Position, out var holderThing)) { holder = -1; Velocity = Vec2.up * 6; return; }
+                Position = holderThing.Position + Vec2.up * (Fix)1.1;
                 // A new holder keeps the potato for at least PassDelay.
                 if (Age - heldSince < HotPotato.PassDelay.V) return;
-                World.Query(hp.Position, (Fix)1.2, Kind.Player, things);
+                World.Query(holderThing.Position, (Fix)1.2, Kind.Player, things);
                 // Any other player in range takes it, except the previous holder until twice
                 // PassDelay after the grab. With 0.5, others can take it at 0.5 s, and the player
                 // who just passed it only at 1.0 s.

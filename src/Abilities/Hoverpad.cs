@@ -25,11 +25,11 @@ namespace Mayhem.Abilities
         /// </summary>
         private bool steering = true;
 
-        public void Init(StickyRoundedRectangle r, int s)
+        public void Setup(StickyRoundedRectangle platform, int abilitySlot)
         {
-            rect = r;
-            slot = s;
-            anim = r.GetComponent<AnimateVelocity>();
+            rect = platform;
+            slot = abilitySlot;
+            anim = platform.GetComponent<AnimateVelocity>();
             Puff.Ring(Position, Tint, 4f, 0.3f);
         }
 
@@ -45,7 +45,7 @@ namespace Mayhem.Abilities
             if (intent != Vec2.zero)
             {
                 // This moves the point the platform animates toward, not the platform itself. At
-                // 11 units per second and a 0.02-second tick, that is 0.22 per tick.
+                // 11 units per second and a 1/60-second tick, that is about 0.18 per tick.
                 anim.HomePosition += Vec2.NormalizedSafe(intent) * Hoverpad.Speed.V * dt;
                 Stats.Hit("hoverpad.steerTick");
             }
@@ -77,16 +77,16 @@ namespace Mayhem.Abilities
 
         protected override void Cast(in CastContext ctx)
         {
-            Fix rise = (Fix)0.22, descend = (Fix)0.22;
+            Fix halfHeight = (Fix)0.22, bevel = (Fix)0.22;
             // The clearance below the caster is 0.76 + 0.22 + 0.22 + 0.05 = 1.25 when Scale is 1.
-            Fix offset = (Fix)0.76 * ctx.Scale + rise + descend + (Fix)0.05;
+            Fix offset = (Fix)0.76 * ctx.Scale + halfHeight + bevel + (Fix)0.05;
             Vec2 spot = ctx.Position - ctx.Up * offset;
             bool grounded = ctx.Grounded;
             // A grounded caster gets the platform 0.4 above them instead and is moved onto it
             // further down.
             if (grounded) spot = ctx.Position + ctx.Up * (Fix)0.4;
 
-            var rect = Vanilla.SpawnPlatform(spot, HalfWidth.V, rise, descend,
+            var rect = Vanilla.SpawnPlatform(spot, HalfWidth.V, halfHeight, bevel,
                 Fx.Lighten(ctx.Color, 0.1f));
             // Returning before Cap leaves any existing driver untouched when the platform fails to
             // spawn.
@@ -95,7 +95,7 @@ namespace Mayhem.Abilities
 
             Entity.Cap<HoverpadDriver>(ctx.PlayerId);
             var driver = Entity.Spawn<HoverpadDriver>(spot, ctx.PlayerId, ctx.Color);
-            driver.Init(rect, ctx.Slot);
+            driver.Setup(rect, ctx.Slot);
             driver.Lifetime = Duration.V;
 
             if (grounded && World.FindPlayer(ctx.PlayerId, ctx.Position, out var self))

@@ -17,7 +17,7 @@ namespace Mayhem.Abilities
     public sealed class JetStream : MayhemAbility
     {
         internal static readonly Param Length = new Param("Length", 15f, "Lane length.");
-        internal static readonly Param Width = new Param("HalfWidth", 1.8f, "Half of the lane width.");
+        internal static readonly Param HalfWidth = new Param("HalfWidth", 1.8f, "Half of the lane width.");
         internal static readonly Param Duration = new Param("Duration", 4f, "Seconds the wind blows.");
         internal static readonly Param PlayerForce = new Param("PlayerForce", 70f, "Acceleration applied to players.");
         internal static readonly Param ProjectileForce = new Param("ProjectileForce", 90f, "Acceleration applied to projectiles and rocks.");
@@ -45,7 +45,7 @@ namespace Mayhem.Abilities
             // Rotating the transform lets child sprites use local x as the lane axis.
             Ft.rotation = Vec2.NormalizedVectorAngle(direction);
             float length = (float)JetStream.Length.V;
-            float width = (float)JetStream.Width.V * 2f;
+            float width = (float)JetStream.HalfWidth.V * 2f;
             var band = Fx.Add(gameObject, Fx.RoundedBox,
                 Fx.WithAlpha(Tint, 0.13f), 1f, "Default", -6, "lane");
             band.transform.localScale = new Vector3(length, width, 1);
@@ -65,12 +65,12 @@ namespace Mayhem.Abilities
 
         protected override void Tick(Fix dt)
         {
-            Fix length = JetStream.Length.V, width = JetStream.Width.V;
-            // A circle of radius length/2 + width around the midpoint contains the whole
-            // rectangle, since the corners lie sqrt((length/2)^2 + width^2) away. With 15 and 1.8
+            Fix length = JetStream.Length.V, halfWidth = JetStream.HalfWidth.V;
+            // A circle of radius length/2 + halfWidth around the midpoint contains the whole
+            // rectangle, since the corners lie sqrt((length/2)^2 + halfWidth^2) away. With 15 and 1.8
             // the radius is 9.3, against corners at about 7.7.
             World.Query(Position + dir * length * (Fix)0.5,
-                length * (Fix)0.5 + width,
+                length * (Fix)0.5 + halfWidth,
                 Kind.Player | Kind.Projectile | Kind.Boulder | Kind.Affector | Kind.ModEntity, things);
             // MulByI turns the direction a quarter turn, giving the lane's sideways axis.
             Vec2 lateral = Vec2.MulByI(dir);
@@ -82,7 +82,7 @@ namespace Mayhem.Abilities
                 Fix across = Fix.Abs(Vec2.Dot(rel, lateral));
                 // This is the exact rectangle test: a thing 5 along and 1 to the side is pushed,
                 // but one 16 along or 2 to the side is not.
-                if (along < Fix.Zero || along > length || across > width) continue;
+                if (along < Fix.Zero || along > length || across > halfWidth) continue;
                 Fix strength = t.Kind == Kind.Player ? JetStream.PlayerForce.V : JetStream.ProjectileForce.V;
                 // Affectors get a fifth of the projectile force, 18 by default, while mod entities
                 // get the full 90.

@@ -22,8 +22,8 @@ namespace Mayhem.Abilities
 
         protected override void OnSpawned()
         {
-            var range = (float)Polarity.RadiusP.V * 2f;
-            Fx.Add(gameObject, Fx.DashedRing, new Color(0.95f, 0.3f, 0.35f).WithAlpha(0.45f), range, "Default", -4, "fx").gameObject.AddComponent<Spin>().DegreesPerSecond = -30;
+            var diameter = (float)Polarity.RadiusP.V * 2f;
+            Fx.Add(gameObject, Fx.DashedRing, new Color(0.95f, 0.3f, 0.35f).WithAlpha(0.45f), diameter, "Default", -4, "fx").gameObject.AddComponent<Spin>().DegreesPerSecond = -30;
             var core = Fx.Add(gameObject, Fx.Disc, new Color(0.9f, 0.25f, 0.3f), 1.2f, "effect", 5, "fx");
             var halo = Fx.Add(gameObject, Fx.Disc, new Color(0.25f, 0.5f, 0.95f), 0.9f, "effect", 6, "fx");
             halo.transform.localPosition = new Vector3(0f, -0.15f, 0f);

@@ -56,15 +56,15 @@ namespace Mayhem.Abilities
 
         protected override void OnSpawned()
         {
-            var d = (float)Slingshot.RadiusP.V;
-            Fx.Add(gameObject, Fx.SoftDisc, Tint.WithAlpha(0.16f), d * 2f, "Default", -5, "fx");
-            var ring = Fx.Add(gameObject, Fx.DashedRing, Tint.WithAlpha(0.5f), d * 2f, "Default", -4, "fx");
+            var radius = (float)Slingshot.RadiusP.V;
+            Fx.Add(gameObject, Fx.SoftDisc, Tint.WithAlpha(0.16f), radius * 2f, "Default", -5, "fx");
+            var ring = Fx.Add(gameObject, Fx.DashedRing, Tint.WithAlpha(0.5f), radius * 2f, "Default", -4, "fx");
             ring.gameObject.AddComponent<Spin>().DegreesPerSecond = 40;
             core = Fx.Add(gameObject, Fx.Disc, Tint.Lighten(0.2f), 0.9f, "effect", 5, "fx");
             var eye = Fx.Add(core.gameObject, Fx.RingOf(0.2f), Color.white, 1.4f, "effect", 6, "fx");
             eye.gameObject.AddComponent<Spin>().DegreesPerSecond = -360;
             core.gameObject.AddComponent<Pulse>().Amount = 0.15f;
-            Puff.Ring(Position, Tint, d * 2f, 0.4f);
+            Puff.Ring(Position, Tint, radius * 2f, 0.4f);
         }
 
         protected override void Tick(Fix dt)
@@ -102,8 +102,8 @@ namespace Mayhem.Abilities
                 var t = things[i];
                 var v = World.GetVelocity(t);
                 // Players get a softer extra shove; everything else has its speed multiplied.
-                var outward = v * (Slingshot.FlingBoost.V - Fix.One);
-                if (t.Kind == Kind.Player) World.Nudge(t, outward * (Fix)0.5);
+                var boost = v * (Slingshot.FlingBoost.V - Fix.One);
+                if (t.Kind == Kind.Player) World.Nudge(t, boost * (Fix)0.5);
                 else World.SetVelocity(t, v * Slingshot.FlingBoost.V);
             }
             Fx.Sound("blackholeNoClap");

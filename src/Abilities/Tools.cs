@@ -153,9 +153,9 @@ namespace Mayhem.Abilities
             originalSprite = ready.GetPrimarySprite();
             // The clone is instantiated at the origin and then deactivated, so Unity sends none of
             // its components Update calls. It lives only as the object sitting in the slot.
-            GameObject prefab = FixTransform.InstantiateFixed(entry.associatedGameObject, Vec2.zero);
-            prefab.SetActive(false);
-            copy = prefab.GetComponent<AbilityMonoBehaviour>();
+            GameObject clone = FixTransform.InstantiateFixed(entry.associatedGameObject, Vec2.zero);
+            clone.SetActive(false);
+            copy = clone.GetComponent<AbilityMonoBehaviour>();
             s.abilities[slot] = copy;
             ready.SetSprite(entry.sprite, true);
             ready.ResetAnimation();
@@ -296,9 +296,9 @@ namespace Mayhem.Abilities
             // If the owner cannot be found, Drop stops the caught thing where it is.
             if (!World.FindPlayer(OwnerId, Position, out Thing me)) { Drop(); return; }
             Player slime = Owner;
-            Vec2 aid = slime != null ? slime.AimVector() : Vec2.zero;
+            Vec2 aim = slime != null ? slime.AimVector() : Vec2.zero;
             // A zero aim keeps the previous direction, so the mitt doesn't snap to a default.
-            if (aid != Vec2.zero) Aim = Vec2.NormalizedSafe(aid);
+            if (aim != Vec2.zero) Aim = Vec2.NormalizedSafe(aim);
             Position = me.Position + Aim * (Fix)1.4;
             Ft.rotation = Vec2.NormalizedVectorAngle(Aim);
 
@@ -417,10 +417,10 @@ namespace Mayhem.Abilities
 
             // Bank it. Everything you had goes into the coin and stays there until you spend it
             // or the window runs out.
-            Fix velocity = Vec2.Magnitude(World.GetVelocity(in me));
+            Fix speed = Vec2.Magnitude(World.GetVelocity(in me));
             World.SetVelocity(in me, Vec2.zero);
             coin = Entity.Spawn<PiggyCoin>(ctx.Position, ctx.PlayerId, ctx.Color);
-            coin.Stored = velocity;
+            coin.Stored = speed;
             // When this lifetime runs out, the coin's Expire calls Expired, which ends the recast
             // window.
             coin.Lifetime = Window.V;

@@ -115,7 +115,7 @@ namespace Mayhem.Core
         /// <summary>Look up an ability by its id, or null.</summary>
         public static AbilityDef ById(string id) => id != null && byId.TryGetValue(id, out var a) ? a : null;
         /// <summary>
-        /// Exact, case-sensitive match. IsMayhemNameLower below is the case-insensitive one.
+        /// Exact, case-sensitive match. IsMayhemNameIgnoreCase below is the case-insensitive one.
         /// </summary>
         public static AbilityDef ByName(string name) => name != null && byName.TryGetValue(name, out var a) ? a : null;
         public static bool IsMayhemName(string name) => name != null && byName.ContainsKey(name);
@@ -123,19 +123,19 @@ namespace Mayhem.Core
         /// <summary>
         /// Case-insensitive match of a text against our ability names.
         /// </summary>
-        private static System.Collections.Generic.HashSet<string> lowerNames;
+        private static System.Collections.Generic.HashSet<string> namesIgnoreCase;
         /// <summary>
         /// The set is built on the first call from whatever All holds at that moment, and it is
         /// kept afterwards.
         /// </summary>
-        public static bool IsMayhemNameLower(string text)
+        public static bool IsMayhemNameIgnoreCase(string text)
         {
-            if (lowerNames == null)
+            if (namesIgnoreCase == null)
             {
-                lowerNames = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-                foreach (var a in All) lowerNames.Add(a.Name);
+                namesIgnoreCase = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+                foreach (var a in All) namesIgnoreCase.Add(a.Name);
             }
-            return lowerNames.Contains(text);
+            return namesIgnoreCase.Contains(text);
         }
     }
 }

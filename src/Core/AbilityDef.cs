@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Mayhem.Core
 {
-    /// <summary>A tunable knob. Simulation reads V (fix16); the card reads F (float).</summary>
+    /// <summary>A tunable knob. Simulation reads V (Fix); the card reads F (float).</summary>
     public sealed class Param
     {
         public readonly string Key;

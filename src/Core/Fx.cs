@@ -71,9 +71,9 @@ namespace Mayhem.Core
         /// </summary>
         public static SpriteRenderer Add(GameObject parent, Sprite sprite, Color color,
                                          float size, string layer = LayerEffect, int order = 0,
-                                         string tag = "fx")
+                                         string name = "fx")
         {
-            var go = new GameObject(tag) { layer = Constants.effectLayer };
+            var go = new GameObject(name) { layer = Constants.effectLayer };
             go.transform.SetParent(parent.transform, false);
             go.transform.localScale = new Vector3(size, size, 1f);
             var sr = go.AddComponent<SpriteRenderer>();

@@ -96,9 +96,9 @@ namespace Mayhem.Core
             // Example: a 512 by 512 source gets scale min(1, 310/512, 272/512) = 0.53125 and is
             // drawn at 272 by 272 with offsets 34 and 10. The 256 px placeholder fits at scale 1
             // with offsets 42 and 18.
-            float avail = cell.width - 30f;
+            float availW = cell.width - 30f;
             float availH = cell.height - 20f;
-            float scale = Mathf.Min(1f, Mathf.Min(avail / src.width, availH / src.height));
+            float scale = Mathf.Min(1f, Mathf.Min(availW / src.width, availH / src.height));
             int w = Mathf.RoundToInt(src.width * scale);
             int h = Mathf.RoundToInt(src.height * scale);
             int ox = cell.x + (cell.width - w) / 2;

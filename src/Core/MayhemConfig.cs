@@ -14,7 +14,7 @@ namespace Mayhem.Core
     /// </summary>
     public static class MayhemConfig
     {
-        public static ConfigEntry<bool> ShowLobbyTag;
+        public static ConfigEntry<bool> ShowVersionTagInMenu;
         public static ConfigEntry<bool> TagLobbies;
 
         /// <summary>
@@ -24,7 +24,7 @@ namespace Mayhem.Core
 
         public static void Load(ConfigFile cfg)
         {
-            ShowLobbyTag = cfg.Bind("General", "ShowVersionTagInMenu", true,
+            ShowVersionTagInMenu = cfg.Bind("General", "ShowVersionTagInMenu", true,
                 "Show the Mayhem version tag next to the game version on the main menu.");
             TagLobbies = cfg.Bind("General", "TagLobbies", true,
                 "Keep this on. It stops you from joining or matchmaking with players who do not run the " +

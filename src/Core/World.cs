@@ -1,8 +1,8 @@
 /*
  * Wraps the deterministic physics world in one value type, Thing, so abilities can find and affect
- * players, projectiles, boulders, platforms, black holes and module entities through one set of
+ * players, projectiles, boulders, platforms, black holes and mod entities through one set of
  * calls. Query casts a circle in DetPhysics on the layers that the requested kinds map to and runs
- * each hit through Classify. It then drops duplicates and appends module entities from Entity.All
+ * each hit through Classify. It then drops duplicates and appends mod entities from Entity.All
  * by distance. Players and FindPlayer instead scan every box and circle. The velocity, nudge,
  * teleport and ownership helpers switch on Thing.Kind to write to the component that each kind
  * moves by. The hit buffer, the seen list and the player scratch list are static and shared.
@@ -93,7 +93,7 @@ namespace Mayhem.Core
             ResolveLayers();
             int m = 0;
             // With default layers, Kind.Player alone gives 1 << 8 = 256. Kind.ModEntity
-            // contributes no bits, so a request for module entities only yields 0 and skips the
+            // contributes no bits, so a request for mod entities only yields 0 and skips the
             // physics cast.
             if ((kinds & Kind.Player) != 0) m |= 1 << PlayerLayer;
             if ((kinds & Kind.Projectile) != 0) m |= (1 << ProjectileLayer) | (1 << ItemLayer) | (1 << OrbLayer);
@@ -172,7 +172,7 @@ namespace Mayhem.Core
 
         /// <summary>Everything of the given kinds within radius of center. Reuse the same list each frame.
         ///
-        /// Native entities lead the list; module entities append after them.</summary>
+        /// Native entities lead the list; mod entities append after them.</summary>
         public static void Query(Vec2 center, BoplFixedMath.Fix radius, Kind kinds, List<Thing> results)
         {
             // Both lists are cleared up front, so a caller passing the same list every frame gets
@@ -215,7 +215,7 @@ namespace Mayhem.Core
             }
         }
 
-        /// <summary>View one module entity as a Thing, so queries can return a mixed list.</summary>
+        /// <summary>View one mod entity as a Thing, so queries can return a mixed list.</summary>
         public static Thing Wrap(Entity e)
         {
             // Col stays null and Key is the entity's instance ID; Valid and Position then read
@@ -398,7 +398,7 @@ namespace Mayhem.Core
                     t.Ft.position = to;
                     break;
             }
-            // Each kind with a collider pushes the new position into the physics state; module
+            // Each kind with a collider pushes the new position into the physics state; mod
             // entities have none.
             if (t.Col != null && t.Kind != Kind.ModEntity) t.Col.UpdatePhysicsPositions();
         }

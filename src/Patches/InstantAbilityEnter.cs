@@ -61,7 +61,7 @@ namespace Mayhem.Patches
             if (!AbilityRegistry.Ready || !MayhemConfig.TagLobbies.Value) return;
             if (Constants.version == null || Constants.version.Contains("+Mayhem")) return;
             Constants.version += MayhemConfig.VersionTag;
-            if (!MayhemConfig.ShowLobbyTag.Value) return;
+            if (!MayhemConfig.ShowVersionTagInMenu.Value) return;
             // Optional secondary line: printText's text component (TMP).
             var tmp = __instance.GetComponent<TMPro.TextMeshProUGUI>();
             // The TMP size tag shrinks the added second line to 60%.
@@ -79,7 +79,7 @@ namespace Mayhem.Patches
         {
             // Returning true lets the original getText run. For a Mayhem name the original is
             // skipped and the input text is returned unchanged. The name match ignores case.
-            if (enText == null || !AbilityCatalog.IsMayhemNameLower(enText)) return true;
+            if (enText == null || !AbilityCatalog.IsMayhemNameIgnoreCase(enText)) return true;
             __result = enText;
             return false;
         }

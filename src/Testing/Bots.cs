@@ -85,11 +85,11 @@ namespace Mayhem.Testing
             // Pattern 0 or 1 presses one button for the whole epoch, pattern 3 picks by which side
             // the rival is on, and patterns 2 and 4 press neither.
             int pattern = (int)(r1 % 5);
-            bool even = pattern == 0 || (pattern == 3 && toRival.x < Fix.Zero);
-            bool odd = pattern == 1 || (pattern == 3 && toRival.x >= Fix.Zero);
-            bool dash = Hash(seed, id, (uint)(tick / 6), 3) % 9 == 0;
-            bool dive = Hash(seed, id, epoch, 4) % 11 == 0;
-            bool em = !dive && Hash(seed, id, epoch, 5) % 4 == 0;
+            bool left = pattern == 0 || (pattern == 3 && toRival.x < Fix.Zero);
+            bool right = pattern == 1 || (pattern == 3 && toRival.x >= Fix.Zero);
+            bool jump = Hash(seed, id, (uint)(tick / 6), 3) % 9 == 0;
+            bool down = Hash(seed, id, epoch, 4) % 11 == 0;
+            bool up = !down && Hash(seed, id, epoch, 5) % 4 == 0;
             bool[] slots = new bool[3];
             for (int s = 0; s < 3; s++)
             {
@@ -101,10 +101,10 @@ namespace Mayhem.Testing
             }
 
             p.ForceSetInputProfile(
-                false, false, dash,
+                false, false, jump,
                 slots[0], slots[1], slots[2],
                 angle,
-                em, even, dive, odd);
+                up, left, down, right);
         }
     }
 }

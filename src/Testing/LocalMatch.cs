@@ -143,12 +143,12 @@ namespace Mayhem.Testing
             // so the match uses the longest list and shorter ones are filled up with Random.
             int most = 0;
             foreach (var pl in players) most = Mathf.Max(most, pl.Abilities.Count);
-            int random = full.IndexOf("Random");
+            int randomIndex = full.IndexOf("Random");
             foreach (var pl in players)
                 while (pl.Abilities.Count < most)
                 {
-                    pl.Abilities.Add(full.sprites[random].associatedGameObject);
-                    pl.AbilityIcons.Add(full.sprites[random].sprite);
+                    pl.Abilities.Add(full.sprites[randomIndex].associatedGameObject);
+                    pl.AbilityIcons.Add(full.sprites[randomIndex].sprite);
                 }
             if (savedAbilityCount < 0)
                 savedAbilityCount = Settings.Get().TrueNumberOfAbilities;
@@ -178,9 +178,9 @@ namespace Mayhem.Testing
         {
             // Arena scenes are those past build index 6. The double modulo maps any level into
             // range: with 10 arenas, -1 becomes 9 and 23 becomes 3.
-            int loop = SceneManager.sceneCountInBuildSettings - 6;
-            byte l = (byte)(((level % loop) + loop) % loop);
-            GameSession.SetCurrentLevel(l);
+            int arenaCount = SceneManager.sceneCountInBuildSettings - 6;
+            byte arena = (byte)(((level % arenaCount) + arenaCount) % arenaCount);
+            GameSession.SetCurrentLevel(arena);
             Updater.PreLevelLoad();
             // Reset player state between rounds.
             foreach (var pl in PlayerHandler.Get().PlayerList())
@@ -190,7 +190,7 @@ namespace Mayhem.Testing
                 pl.Scale = BoplFixedMath.Fix.One;
                 pl.RespawnPositions.Clear();
             }
-            SceneManager.LoadScene(6 + l, LoadSceneMode.Single);
+            SceneManager.LoadScene(6 + arena, LoadSceneMode.Single);
             Updater.PostLevelLoad();
         }
 

@@ -865,24 +865,24 @@ namespace Mayhem.Testing
             // Two ticks of settling before platforms are queried around player 1.
             yield return 2;
             // Aim straight at a real, distant, movable platform instead of assuming what sits nearby.
-            var far = new List<Thing>();
-            World.Query(TestKit.Pos(1), 25, Kind.Platform, far);
-            Thing near = default;
+            var platforms = new List<Thing>();
+            World.Query(TestKit.Pos(1), 25, Kind.Platform, platforms);
+            Thing target = default;
             bool found = false;
             // Takes the first platform within 25 units that has a movable AnimateVelocity home and
-            // lies more than seven units from player 1. `found` tracks success because `near` is
+            // lies more than seven units from player 1. `found` tracks success because `target` is
             // only a default value until then.
-            for (int i = 0; i < far.Count; i++)
+            for (int i = 0; i < platforms.Count; i++)
             {
-                var ad = far[i].Ft.GetComponent<AnimateVelocity>();
-                if (ad == null || !ad.HomeIsMovable) continue;
-                if (Vec2.Distance(far[i].Position, TestKit.Pos(1)) <= 7) continue;
-                near = far[i]; found = true; break;
+                var anim = platforms[i].Ft.GetComponent<AnimateVelocity>();
+                if (anim == null || !anim.HomeIsMovable) continue;
+                if (Vec2.Distance(platforms[i].Position, TestKit.Pos(1)) <= 7) continue;
+                target = platforms[i]; found = true; break;
             }
             Check(found, "no distant movable platform to pull");
 
             TestKit.Equip(1, 0, "Tractor");
-            TestKit.Aim(1, Vec2.NormalizedSafe(near.Position - TestKit.Pos(1)));
+            TestKit.Aim(1, Vec2.NormalizedSafe(target.Position - TestKit.Pos(1)));
             // Holds player 1 at its current spot so it stays put while the beam is fired.
             TestKit.Hold(1, TestKit.Pos(1));
             TestKit.Button(1, 0, true);

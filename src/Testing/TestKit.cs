@@ -75,9 +75,9 @@ namespace Mayhem.Testing
             if (TraceTicks > 0)
             {
                 TraceTicks--;
-                var tsl = Slime(1); var tpp = PlayerHandler.Get().GetPlayer(1);
-                if (tsl != null && tpp != null)
-                    Plugin.Log.LogInfo($"[trace] state={tsl.getCurrentState()} inAbility={tsl.isInAbility} suppress={tsl.suppressInput} btn0={tpp.AbilityButtonIsDown(0)} timer={(float)tsl.abilityCooldownTimers[0]:0.00} cd={(float)tsl.abilities[0].GetCooldown():0.00} castable={tsl.isAbilityCastable(0)} canUse={tpp.CanUseAbilities} active={tsl.gameObject.activeInHierarchy}");
+                var slime = Slime(1); var player = PlayerHandler.Get().GetPlayer(1);
+                if (slime != null && player != null)
+                    Plugin.Log.LogInfo($"[trace] state={slime.getCurrentState()} inAbility={slime.isInAbility} suppress={slime.suppressInput} btn0={player.AbilityButtonIsDown(0)} timer={(float)slime.abilityCooldownTimers[0]:0.00} cd={(float)slime.abilities[0].GetCooldown():0.00} castable={slime.isAbilityCastable(0)} canUse={player.CanUseAbilities} active={slime.gameObject.activeInHierarchy}");
             }
             foreach (var p in PlayerHandler.Get().PlayerList())
             {

@@ -1,5 +1,5 @@
 /*
- * The match-side jobs 7-14 and the rest of job 10: local matches on the stand-in game booted in
+ * Matches and the match-side dev commands: local matches on the stand-in game booted in
  * this process, driven through the command file as a user drives them.
  */
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 /*
- * Jobs 3-6 and the menu-side dev commands of job 10, on the stand-in game booted in this process
+ * The menu and its dev commands, on the stand-in game booted in this process
  * with the plug-in loaded as the example loads it.
  */
 using System.IO;
@@ -47,8 +47,8 @@ namespace Mayhem.Tests
             Game.Run("scene MainMenu");
             Assert.Equal("2.4.3" + MayhemConfig.VersionTag, Constants.version);
 
-            // Without ShowLobbyTag only the version is tagged; without TagLobbies nothing is.
-            MayhemConfig.ShowLobbyTag.Value = false;
+            // Without ShowVersionTagInMenu only the version is tagged; without TagLobbies nothing is.
+            MayhemConfig.ShowVersionTagInMenu.Value = false;
             Constants.version = "2.4.3";
             Game.Run("scene MainMenu");
             Assert.Equal("2.4.3" + MayhemConfig.VersionTag, Constants.version);
@@ -56,7 +56,7 @@ namespace Mayhem.Tests
             MayhemConfig.TagLobbies.Value = false;
             Constants.version = "2.4.3";
             Game.Run("scene MainMenu");
-            MayhemConfig.TagLobbies.Value = MayhemConfig.ShowLobbyTag.Value = true;
+            MayhemConfig.TagLobbies.Value = MayhemConfig.ShowVersionTagInMenu.Value = true;
             Assert.Equal("2.4.3", Constants.version);
         }
 

@@ -1,5 +1,5 @@
 /*
- * The rules, branches and error paths the jobs rest on, on the stand-in game booted in this
+ * The rules, branches and error paths the features rest on, on the stand-in game booted in this
  * process: refunds, recasts and cast tracking, level reset handlers, command file lines, entity
  * caps and lifetimes, World queries by Kind, local match specs and level wrapping, ability config
  * values and the icon atlas cells.
@@ -202,7 +202,7 @@ namespace Mayhem.Tests
             Param duration = trampoline.Params[1], reach = trampoline.Params[3];
             Assert.Same(trampoline, AbilityCatalog.ByName("Trampoline"));
             Assert.Null(AbilityCatalog.ByName("trampoline"));
-            Assert.True(AbilityCatalog.IsMayhemNameLower("TRAMPOLINE"));
+            Assert.True(AbilityCatalog.IsMayhemNameIgnoreCase("TRAMPOLINE"));
 
             string file = Path.Combine(Example.NewRoot(), "edited.cfg");
             File.WriteAllText(file, "[Ability: Trampoline]\nEnabled = false\nCooldown = 2.3456\nReach = 0.12345\n");

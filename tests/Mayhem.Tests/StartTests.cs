@@ -1,5 +1,5 @@
 /*
- * Jobs 1, 2 and the dev switch of job 10, through the example host as a user starts it: the load
+ * The start and the dev switch, through the example host as a user starts it: the load
  * line, the per-ability config written and read back on the next start, and the command file left
  * alone until EnableDevTools is on.
  */
