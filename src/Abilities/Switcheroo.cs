@@ -22,7 +22,7 @@ namespace Mayhem.Abilities
     {
         internal static readonly Param Speed = new Param("OrbSpeed", 30f, "Orb speed (units per second).");
         internal static readonly Param Lifetime = new Param("OrbLifetime", 0.9f, "Seconds before the orb fizzles.");
-        internal static readonly Param Size = new Param("OrbRadius", 0.55f, "Orb hit radius.");
+        internal static readonly Param OrbRadius = new Param("OrbRadius", 0.55f, "Orb hit radius.");
 
         protected override void Cast(in CastContext ctx)
         {
@@ -38,7 +38,7 @@ namespace Mayhem.Abilities
     /// <summary>Drifting swap orb.</summary>
     public sealed class SwapOrb : Entity
     {
-        public override Fix Radius => Switcheroo.Size.V;
+        public override Fix Radius => Switcheroo.OrbRadius.V;
         public override bool Movable => true;
 
         private static readonly List<Thing> hits = new List<Thing>(32);

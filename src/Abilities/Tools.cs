@@ -92,13 +92,13 @@ namespace Mayhem.Abilities
             // rebuilds the rival's loadout as list indices.
             int last = CastTracker.LastCastIndex(playerId);
             if (Copyable(last, list)) return last;
-            Player slime = PlayerHandler.Get().GetPlayer(playerId);
-            if (slime == null || slime.Abilities == null) return -1;
+            Player rival = PlayerHandler.Get().GetPlayer(playerId);
+            if (rival == null || rival.Abilities == null) return -1;
             var usable = new List<int>(3);
-            for (var i = 0; i < slime.Abilities.Count; i++)
+            for (var i = 0; i < rival.Abilities.Count; i++)
             {
                 // A null ability or a name missing from the list gives -1, which Copyable rejects.
-                int idx = slime.Abilities[i] != null ? list.IndexOf(slime.Abilities[i].name) : -1;
+                int idx = rival.Abilities[i] != null ? list.IndexOf(rival.Abilities[i].name) : -1;
                 if (Copyable(idx, list)) usable.Add(idx);
             }
             // One usable index is picked at random. An empty loadout gives -1.
@@ -295,8 +295,8 @@ namespace Mayhem.Abilities
         {
             // If the owner cannot be found, Drop stops the caught thing where it is.
             if (!World.FindPlayer(OwnerId, Position, out Thing me)) { Drop(); return; }
-            Player slime = Owner;
-            Vec2 aim = slime != null ? slime.AimVector() : Vec2.zero;
+            Player owner = Owner;
+            Vec2 aim = owner != null ? owner.AimVector() : Vec2.zero;
             // A zero aim keeps the previous direction, so the mitt doesn't snap to a default.
             if (aim != Vec2.zero) Aim = Vec2.NormalizedSafe(aim);
             Position = me.Position + Aim * (Fix)1.4;
@@ -510,7 +510,7 @@ namespace Mayhem.Abilities
         {
             Entity.Cap<PinataBody>(ctx.PlayerId, 0);
             // Close enough to swing at, not close enough to squash the shooter against it.
-            Vec2 pos = ctx.Position + ctx.Aim * 3 + Vec2.up * 1;
+            Vec2 pos = ctx.Position + ctx.Aim * 3 + Vec2.up;
             if (World.InsideGround(pos)) pos = ctx.Position + Vec2.up * 2;
             PinataBody p = Entity.Spawn<PinataBody>(pos, ctx.PlayerId, ctx.Color);
             // When Lifetime runs out, Expire calls Burst with whatever hits have built up.
