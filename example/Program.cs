@@ -1,5 +1,5 @@
 /*
- * The start: does what BepInEx and the game do for the plug-in, and no more. Sets the BepInEx root
+ * Does what BepInEx and the game do for the plug-in, and no more. Sets the BepInEx root
  * folder, starts the stand-in game on its menu scene, has the chainloader create Mayhem.Plugin,
  * then runs frames at about 60 a second until Application.Quit or the optional frame limit.
  * Usage: dotnet run --project example -- <root> [frames]

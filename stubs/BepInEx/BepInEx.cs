@@ -133,8 +133,8 @@ namespace BepInEx.Configuration
                 {
                     if (e.Section != section) continue;
                     if (!string.IsNullOrEmpty(e.Description)) sb.Append("## ").Append(e.Description.Replace("\n", "\n## ")).Append('\n');
-                    sb.Append("# Default value: ").Append(ConfigEntryBase.Text(e.DefaultObject)).Append('\n');
-                    sb.Append(e.Key).Append(" = ").Append(ConfigEntryBase.Text(e.ValueObject)).Append("\n\n");
+                    sb.Append("# Default value: ").Append(ConfigEntryBase.Text(e.DefaultValue)).Append('\n');
+                    sb.Append(e.Key).Append(" = ").Append(ConfigEntryBase.Text(e.BoxedValue)).Append("\n\n");
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -147,8 +147,8 @@ namespace BepInEx.Configuration
         public string Section { get; protected set; }
         public string Key { get; protected set; }
         public string Description { get; protected set; }
-        internal abstract object DefaultObject { get; }
-        internal abstract object ValueObject { get; }
+        internal abstract object DefaultValue { get; }
+        internal abstract object BoxedValue { get; }
 
         internal static string Text(object v) =>
             v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture);
@@ -174,8 +174,8 @@ namespace BepInEx.Configuration
             set { this.value = value; file.Save(); }
         }
 
-        internal override object DefaultObject => defaultValue;
-        internal override object ValueObject => value;
+        internal override object DefaultValue => defaultValue;
+        internal override object BoxedValue => value;
     }
 }
 

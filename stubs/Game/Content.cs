@@ -25,7 +25,7 @@ public static class GameContent
         {
             var go = new GameObject("Built-in " + i);
             go.AddComponent<FixTransform>();
-            go.AddComponent<InstantAbility>().SetCoolDown((Fix)(1 + i % 4));
+            go.AddComponent<InstantAbility>().SetCoolDown(1 + i % 4);
             Abilities.Add(new NamedSprite(go.name, blank, go, i % 2 == 0));
         }
         var colors = new GameObject("PlayerColors").AddComponent<PlayerColors>();
@@ -92,7 +92,7 @@ public static class GameContent
         new GameObject("Updater").AddComponent<Updater>();
         new GameObject("AudioManager").AddComponent<AudioManager>();
         new GameObject("GameSessionHandler").AddComponent<GameSessionHandler>();
-        Fix shift = (Fix)level - (Fix)(ArenaCount / 2);
+        Fix shift = level - ArenaCount / 2;
         Place(new Vec2(Fix.Zero, -6), 14, Fix.One);
         Place(new Vec2(-7 + shift, 2), 3, Fix.One / 2);
         Place(new Vec2(7 + shift, 3), 3, Fix.One / 2);
@@ -108,7 +108,7 @@ public static class GameContent
             var p = players[n];
             var go = new GameObject("Slime " + p.Id) { layer = LayerMask.NameToLayer("Player") };
             var ft = go.AddComponent<FixTransform>();
-            ft.position = p.Position = new Vec2((Fix)(6 * n - 3 * (players.Count - 1)), -4);
+            ft.position = p.Position = new Vec2(6 * n - 3 * (players.Count - 1), -4);
             go.AddComponent<DPhysicsCircle>();
             var slime = go.AddComponent<SlimeController>();
             slime.playerNumber = p.Id;

@@ -113,9 +113,9 @@ public struct Vec2
     /// <summary>Turns a unit vector toward a target unit vector by at most maxAngle radians.</summary>
     public static Vec2 ApproachNormalizedVector(Vec2 current, Vec2 target, Fix maxAngle)
     {
-        Fix a = NormalizedVectorAngle(current), diff = NormalizedVectorAngle(target) - a;
+        Fix currentAngle = NormalizedVectorAngle(current), diff = NormalizedVectorAngle(target) - currentAngle;
         while (diff > Fix.PI) diff -= 2 * Fix.PI;
         while (diff < -Fix.PI) diff += 2 * Fix.PI;
-        return Fix.Abs(diff) <= maxAngle ? target : new Vec2(a + (diff > Fix.Zero ? maxAngle : -maxAngle));
+        return Fix.Abs(diff) <= maxAngle ? target : new Vec2(currentAngle + (diff > Fix.Zero ? maxAngle : -maxAngle));
     }
 }

@@ -209,7 +209,7 @@ public class Player
         input.AbilityDown[0] = ability0Down; input.AbilityDown[1] = ability1Down; input.AbilityDown[2] = ability2Down;
         input.Aim = InputProfile.VectorFromJoyStickAngleByte(joystickAngle);
         input.Jump = jumpDown;
-        input.Move = new Vec2((Fix)((emoteRight ? 1 : 0) - (emoteLeft ? 1 : 0)), (Fix)((emote ? 1 : 0) - (emoteDown ? 1 : 0)));
+        input.Move = new Vec2((emoteRight ? 1 : 0) - (emoteLeft ? 1 : 0), (emote ? 1 : 0) - (emoteDown ? 1 : 0));
     }
 
     public class InputProfile
@@ -289,14 +289,14 @@ public class SlimeController : MonoUpdatable, IPlayerIdHolder
         }
         if (suppressInput || !player.CanUseAbilities) return;
         // A cast starts on a press: the button down now and up on the tick before.
-        int press = -1;
+        int pressedSlot = -1;
         for (int i = 0; i < 3; i++)
         {
             bool down = player.AbilityButtonIsDown(i);
-            if (down && !wasDown[i] && press < 0 && isAbilityCastable(i)) press = i;
+            if (down && !wasDown[i] && pressedSlot < 0 && isAbilityCastable(i)) pressedSlot = i;
             wasDown[i] = down;
         }
-        if (press >= 0) EnterAbility(press);
+        if (pressedSlot >= 0) EnterAbility(pressedSlot);
     }
 
     /// <summary>Casts the ability in a slot and restarts its cooldown unless the ability skips it.</summary>

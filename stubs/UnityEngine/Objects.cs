@@ -69,10 +69,10 @@ namespace UnityEngine
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var c in go.components.Where(c => !(c is Transform)))
             {
-                var cc = (Component)c.MemberwiseClone();
-                cc.Enlist();
-                cc.Reborn(copy);
-                map[c] = cc;
+                var componentCopy = (Component)c.MemberwiseClone();
+                componentCopy.Enlist();
+                componentCopy.AttachTo(copy);
+                map[c] = componentCopy;
             }
             foreach (var child in go.transform.children.ToArray()) Copy(child.gameObject, copy.transform, map);
             return copy;
@@ -95,7 +95,7 @@ namespace UnityEngine
             this.name = name;
             sceneData = SceneManager.Current;
             transform = new Transform();
-            transform.Reborn(this);
+            transform.AttachTo(this);
         }
 
         public Transform transform { get; private set; }
@@ -124,7 +124,7 @@ namespace UnityEngine
                 Live.Remove(transform);
                 transform = rt;
             }
-            c.Reborn(this);
+            c.AttachTo(this);
             if (c is MonoBehaviour mb) mb.Wake();
             return c;
         }
@@ -155,7 +155,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public bool CompareTag(string tag) => gameObject.tag == tag;
 
-        internal void Reborn(GameObject owner)
+        internal void AttachTo(GameObject owner)
         {
             gameObject = owner;
             if (this is MonoBehaviour mb) mb.awoken = mb.started = false;

@@ -232,7 +232,7 @@ namespace Mayhem.Tests
             Assert.All(defs, d => Assert.Same(eighth.texture, d.Icon.texture));
             Assert.Equal(defs.Count, defs.Select(d => (d.Icon.rect.x, d.Icon.rect.y)).Distinct().Count());
             // The cell's middle is painted and its corner left transparent.
-            Color At(int x, int y) => eighth.texture.GetPixelBilinear((x + 0.5f) / 2048f, (y + 0.5f) / 2048f);
+            Color At(int x, int y) => eighth.texture.GetPixelBilinear((x + 0.5f) / IconAtlas.SheetSize, (y + 0.5f) / IconAtlas.SheetSize);
             Assert.Equal(1f, At(340 + 170, 1464 + 146).a);
             Assert.Equal(0f, At(341, 1465).a);
         }
