@@ -21,7 +21,7 @@ namespace Mayhem.Abilities
     public sealed class Switcheroo : MayhemAbility
     {
         internal static readonly Param Speed = new Param("OrbSpeed", 30f, "Orb speed (units per second).");
-        internal static readonly Param Lifetime = new Param("OrbLifetime", 0.9f, "Seconds before the orb fizzles.");
+        internal static readonly Param OrbLifetime = new Param("OrbLifetime", 0.9f, "Seconds before the orb fizzles.");
         internal static readonly Param OrbRadius = new Param("OrbRadius", 0.55f, "Orb hit radius.");
 
         protected override void Cast(in CastContext ctx)
@@ -30,7 +30,7 @@ namespace Mayhem.Abilities
             orb.Velocity = ctx.Aim * Speed.V;
             // Lifetime caps the travel: 30 units per second × 0.9 s gives about 27 units with the
             // defaults.
-            orb.Lifetime = Lifetime.V;
+            orb.Lifetime = OrbLifetime.V;
             Fx.Sound("swapIndicator");
         }
     }
